@@ -1,0 +1,5 @@
+namespace S3LocalServer.Storage.Rennono;
+
+public sealed partial class RennonoObjectStore : IObjectStore
+{
+}
