@@ -272,7 +272,7 @@ public sealed class RennonoIndex
     public HashSet<Guid> Ids(Guid domain) => _byId.Where(pair => pair.Value.DomainId == domain).Select(pair => pair.Key).ToHashSet();
 
     /// <summary>Walks a domain's cached tree into object keys and their file entries. Among folders of the same name in a level only the latest created (ties to the lowest id) is walked; among files at the same key the latest touched wins. Levels whose parent isn't cached are walked from an empty prefix.</summary>
-    public IEnumerable<(string path, Entry entry)> Keys(Guid domainId)
+    public IEnumerable<(string Key, Entry Entry)> Keys(Guid domainId)
     {
         var found = new Dictionary<string, Entry>(StringComparer.Ordinal);
         var walked = new HashSet<Guid>();

@@ -421,7 +421,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
         // a flat listing of a whole hub reads every folder of it first.
         if (delimiter == "/") return await LevelPageAsync(http, domain, prefix, delimiter, startAfter, continuationToken, maxKeys);
 
-        await WholeAsync(http, domain);
+        await EnsureWholeAsync(http, domain);
         return ObjectListing.Page(_index.Keys(domain.Id)
             .Select(k => Describe(k.Key, k.Entry)), prefix, delimiter, startAfter, continuationToken, maxKeys);
     }

@@ -82,6 +82,20 @@ public sealed partial class RennonoObjectStore : IObjectStore
         public Guid Role { get; set; }
         public bool IsOwner { get; set; }
         public bool IsMe { get; set; }
+
+        /// <summary>
+        /// This recipient's entry of <c>shareForUsers</c>: the name, content and note keys wrapped
+        /// for its public key, as <c>UploadAsync</c> builds them.
+        /// </summary>
+        public Dictionary<string, object?> Envelope(RennonoObjectStore store, byte[] nameKey, byte[] nameIv,
+            byte[] contentKey, byte[] contentIv, (byte[] Key, byte[]? Iv)? noteKey) => new()
+        {
+            ["id"] = Id,
+            ["role"] = Role,
+            ["nameSecurity"] = store._crypto.WrapKey(KeyX!, KeyY!, nameKey, nameIv),
+            ["contentSecurity"] = store._crypto.WrapKey(KeyX!, KeyY!, contentKey, contentIv),
+            ["noteSecurity"] = noteKey is { } note ? store._crypto.WrapKey(KeyX!, KeyY!, note.Key, note.Iv!) : null,
+        };
     }
 
     public async Task<bool> DeleteAsync(string bucket, string key, WriteCondition condition)
@@ -101,7 +115,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
         try
         {
             // Tags are fetched only when a condition needs them.
-            var entry = await EntryAsync(http, domain, key, withTags: !condition.IsNone);
+            var entry = await EntryAsync(http, domain, key, fresh: !condition.IsNone);
             if (entry is null)
             {
                 // The condition is checked even when nothing is there. A condition that needs the
@@ -381,6 +395,14 @@ public sealed partial class RennonoObjectStore : IObjectStore
         state = _sealing.GetOrAdd(uploadId,
             (upload.Initiator, new(() => CommitAsync(http, upload, partNumbers, condition))));
         return await state.Done.Value;
+
+        // The answer of a finish already made, kept for CompletedKept, for the same initiator and
+        // parts; null for anything else, which the caller answers as no such upload.
+        ObjectInfo? Finished() =>
+            _completed.TryGetValue(uploadId, out var done) && done.Tag == Serving()?.AccessKeyId &&
+            done.Had.SequenceEqual(partNumbers) && DateTime.UtcNow - done.At < CompletedKept
+                ? done.Object
+                : null;
     }
 
     public async Task<bool> AbortUploadAsync(string uploadId)

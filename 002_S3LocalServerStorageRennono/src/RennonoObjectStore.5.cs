@@ -5,9 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using S3LocalServer.Core;
-using S3LocalServer.Server;
-using S3LocalServer.Storage.Rennono.Coding;
 
 namespace S3LocalServer.Storage.Rennono;
 

@@ -47,7 +47,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
     private readonly ConcurrentDictionary<Guid, DateTime> _walkedForView = new();
     private readonly ConcurrentDictionary<Guid, (Guid[] Departures, DateTime At)> _unheld = new();
     private readonly ConcurrentDictionary<string, (string Tag, int[] Had, ObjectInfo Object, DateTime At)> _completed = new();
-    private readonly ConcurrentDictionary<string, (string Tag, Lazy<Task<ObjectInfo>> Task)> _sealing = new();
+    private readonly ConcurrentDictionary<string, (string Initiator, Lazy<Task<ObjectInfo>> Done)> _sealing = new();
     private readonly CookieContainer _cookies = new();
     private readonly ConcurrentDictionary<Guid, byte[]> _hubKeys = new();
     private HttpClient? _http;

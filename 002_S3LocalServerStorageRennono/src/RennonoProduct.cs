@@ -49,7 +49,7 @@ public sealed class RennonoProduct : IGatewayProduct
 
     public Task<string> ReachAsync(string url, string copied) => RennonoTicket.ReachAsync(url, copied);
 
-    public Task<(string HubCode, string SessionKey, string RootUrl, GatewayToken Token)> SpendAsync(string url, string copied) =>
+    public Task<(string UserId, string? Email, string? PrivateKey, GatewayToken Token)> SpendAsync(string url, string copied) =>
         RennonoTicket.SpendAsync(url, copied);
 
     public string? GatewayCache() => RennonoDiskIndex.GatewayCache();

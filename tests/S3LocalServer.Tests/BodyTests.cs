@@ -1,5 +1,6 @@
 using System.Text;
 using S3LocalServer.Infrastructure;
+using S3LocalServer.Protocol;
 
 namespace S3LocalServer.Tests;
 

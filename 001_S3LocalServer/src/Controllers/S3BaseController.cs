@@ -2,6 +2,7 @@ using System.Globalization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using S3LocalServer.Infrastructure;
+using S3LocalServer.Protocol;
 using S3LocalServer.Storage;
 
 namespace S3LocalServer.Controllers;

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text;
 
-namespace S3LocalServer.Infrastructure;
+namespace S3LocalServer.Protocol;
 
 /// <summary>
 /// The object's bytes out of an aws-chunked body, as AWS SDKs and the aws

@@ -1,0 +1,96 @@
+using System.Net.Http.Json;
+using Amazon.Runtime;
+using Amazon.S3;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using S3LocalServer.Infrastructure;
+using S3LocalServer.Storage.Rennono;
+
+namespace S3LocalServer.Tests;
+
+/// <summary>
+/// The Rennono stand-in, started once for the tests that need a cloud, and gateways joined to it
+/// the way the program joins them: add-token spends a ticket into a tokens folder, and the host
+/// serves that folder with the Rennono store.
+/// </summary>
+public sealed class Rennono : IAsyncLifetime
+{
+    private WebApplication _standIn = null!;
+    private readonly List<WebApplication> _gateways = [];
+    private readonly HttpClient _http = new();
+
+    public string Url { get; private set; } = null!;
+
+    static Rennono()
+    {
+        // The store keeps its index and spilled parts here; one folder for the whole run.
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Directory.CreateTempSubdirectory("s3gateway-cache").FullName);
+    }
+
+    public async Task InitializeAsync()
+    {
+        _standIn = RennonoStandIn.StandIn.Build(["--urls", "http://127.0.0.1:0"]);
+        await _standIn.StartAsync();
+        Url = Address(_standIn) + "/";
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var gateway in _gateways)
+            await gateway.DisposeAsync();
+        await _standIn.DisposeAsync();
+    }
+
+    internal static string Address(WebApplication app) =>
+        app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+
+    /// <summary>A ticket the stand-in mints for one of its accounts.</summary>
+    public async Task<string> TicketAsync(string account, string? hub = null, Guid? folder = null, bool allowUpload = true,
+        bool allowDelete = true, string? name = null, int collectSeconds = 600)
+    {
+        var response = await _http.PostAsJsonAsync(Url + "dev/tickets", new { account, hub, folder, allowUpload, allowDelete, name, collectSeconds });
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<Minted>())!.Ticket;
+    }
+
+    public Task DevAsync(string path) => _http.PostAsync(Url + "dev/" + path, null);
+
+    /// <summary>Spends a ticket into a gateway's folder, as <c>S3LocalServer add-token</c> does.</summary>
+    public async Task<AddedToken> AddTokenAsync(string folder, string ticket) =>
+        await GatewayHost.AddTokenAsync(GatewayHost.CreateBuilder(Arguments(folder)), new RennonoProduct(), ticket);
+
+    /// <summary>A gateway serving the folder's tokens on a port of its own.</summary>
+    public async Task<Gateway> GatewayAsync(string folder)
+    {
+        var app = GatewayHost.Build(GatewayHost.CreateBuilder([.. Arguments(folder), "--urls", "http://127.0.0.1:0"]), new RennonoProduct())!;
+        await app.StartAsync();
+        _gateways.Add(app);
+        return new Gateway(app, Address(app));
+    }
+
+    /// <summary>A new gateway folder with a token of <paramref name="account"/>'s, and the gateway serving it.</summary>
+    public async Task<(Gateway Gateway, AmazonS3Client Client)> ServeAsync(string account, string? hub = null, bool allowUpload = true, bool allowDelete = true)
+    {
+        var folder = Directory.CreateTempSubdirectory("s3gateway").FullName;
+        var added = await AddTokenAsync(folder, await TicketAsync(account, hub, allowUpload: allowUpload, allowDelete: allowDelete));
+        Assert.True(added.Token is not null, added.Refusal);
+        var gateway = await GatewayAsync(folder);
+        return (gateway, gateway.Client(added.Token!));
+    }
+
+    private string[] Arguments(string folder) => ["--contentRoot", folder, "--S3Gateway:Rennono:Url=" + Url];
+
+    private sealed record Minted(string Ticket);
+}
+
+public sealed record Gateway(WebApplication App, string Url)
+{
+    public AmazonS3Client Client(GatewayToken token) =>
+        new(new BasicAWSCredentials(token.AccessKeyId, token.SecretAccessKey),
+            new AmazonS3Config { ServiceURL = Url, ForcePathStyle = true, AuthenticationRegion = "us-east-1", MaxErrorRetry = 0 });
+}
+
+[CollectionDefinition(nameof(Rennono))]
+public sealed class RennonoCollection : ICollectionFixture<Rennono>;
