@@ -224,7 +224,7 @@ internal sealed record DocumentBody
 
 /// <summary>The body of POST /dev/tickets.</summary>
 internal sealed record DevTicket(string? Account, string? Name = null, string? Hub = null, Guid? Folder = null,
-    bool? AllowUpload = null, bool? AllowDelete = null, int? CollectSeconds = null);
+    bool? AllowUpload = null, bool? AllowDelete = null, int? CollectSeconds = null, string? FolderPath = null);
 
 /// <summary>The body of POST /dev/guest-links.</summary>
 internal sealed record DevGuestLink(Guid Folder);

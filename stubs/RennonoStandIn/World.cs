@@ -76,15 +76,20 @@ internal sealed class World
             Hub? hub = null;
             if (asked.Hub is not null)
                 hub = _hubs.Values.FirstOrDefault(h => h.Name == asked.Hub) ?? throw NotFound($"There is no hub '{asked.Hub}'.");
-            if (asked.Folder is { } folderId)
+            // A folder may be named by its path in the hub instead of its id.
+            var folderId = asked.Folder;
+            foreach (var segment in hub is null ? [] : (asked.FolderPath ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries))
+                folderId = _docs.Values.FirstOrDefault(d => d is { Live: true, IsFolder: true } && d.HubId == hub.Id &&
+                    d.ParentId == folderId && d.PlainName == segment)?.Id ?? throw NotFound($"There is no folder '{asked.FolderPath}'.");
+            if (folderId is { } scoped)
             {
-                var folder = _docs.GetValueOrDefault(folderId);
+                var folder = _docs.GetValueOrDefault(scoped);
                 if (folder is not { Live: true, IsFolder: true }) throw NotFound("There is no such folder.");
                 if (hub is not null && folder.HubId != hub.Id) throw Bad("That folder is not in that hub.");
                 hub = _hubs[folder.HubId];
             }
             var ticket = new Ticket(Guid.NewGuid(), RandomNumberGenerator.GetBytes(32), account.Id,
-                asked.Name ?? account.Id + "-token", hub?.Id, asked.Folder, asked.AllowUpload ?? true, asked.AllowDelete ?? true,
+                asked.Name ?? account.Id + "-token", hub?.Id, folderId, asked.AllowUpload ?? true, asked.AllowDelete ?? true,
                 DateTime.UtcNow.AddSeconds(asked.CollectSeconds ?? 600));
             _tickets.Add(ticket.Id, ticket);
             return "dev-1:" + Convert.ToBase64String([.. ticket.Id.ToByteArray(bigEndian: true), .. ticket.Key]);

@@ -47,10 +47,10 @@ public sealed class Rennono : IAsyncLifetime
         app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
 
     /// <summary>A ticket the stand-in mints for one of its accounts.</summary>
-    public async Task<string> TicketAsync(string account, string? hub = null, Guid? folder = null, bool allowUpload = true,
+    public async Task<string> TicketAsync(string account, string? hub = null, string? folderPath = null, bool allowUpload = true,
         bool allowDelete = true, string? name = null, int collectSeconds = 600)
     {
-        var response = await _http.PostAsJsonAsync(Url + "dev/tickets", new { account, hub, folder, allowUpload, allowDelete, name, collectSeconds });
+        var response = await _http.PostAsJsonAsync(Url + "dev/tickets", new { account, hub, folderPath, allowUpload, allowDelete, name, collectSeconds });
         response.EnsureSuccessStatusCode();
         return (await response.Content.ReadFromJsonAsync<Minted>())!.Ticket;
     }
@@ -62,19 +62,23 @@ public sealed class Rennono : IAsyncLifetime
         await GatewayHost.AddTokenAsync(GatewayHost.CreateBuilder(Arguments(folder)), new RennonoProduct(), ticket);
 
     /// <summary>A gateway serving the folder's tokens on a port of its own.</summary>
-    public async Task<Gateway> GatewayAsync(string folder)
+    public async Task<Gateway> GatewayAsync(string folder, bool console = false)
     {
         var app = GatewayHost.Build(GatewayHost.CreateBuilder([.. Arguments(folder), "--urls", "http://127.0.0.1:0"]), new RennonoProduct())!;
+        // As under --console: tokens added beside the running gateway are taken in.
+        if (console)
+            new RennonoProduct().Watch(app.Services);
         await app.StartAsync();
         _gateways.Add(app);
         return new Gateway(app, Address(app));
     }
 
     /// <summary>A new gateway folder with a token of <paramref name="account"/>'s, and the gateway serving it.</summary>
-    public async Task<(Gateway Gateway, AmazonS3Client Client)> ServeAsync(string account, string? hub = null, bool allowUpload = true, bool allowDelete = true)
+    public async Task<(Gateway Gateway, AmazonS3Client Client)> ServeAsync(string account, string? hub = null, string? folderPath = null,
+        bool allowUpload = true, bool allowDelete = true, string? name = null)
     {
         var folder = Directory.CreateTempSubdirectory("s3gateway").FullName;
-        var added = await AddTokenAsync(folder, await TicketAsync(account, hub, allowUpload: allowUpload, allowDelete: allowDelete));
+        var added = await AddTokenAsync(folder, await TicketAsync(account, hub, folderPath, allowUpload, allowDelete, name));
         Assert.True(added.Token is not null, added.Refusal);
         var gateway = await GatewayAsync(folder);
         return (gateway, gateway.Client(added.Token!));
