@@ -256,6 +256,9 @@ public sealed partial class RennonoObjectStore : IObjectStore
                 : new ObjectInfo { Key = upload.Key, Size = size, ETag = $"\"{md5}\"", LastModified = DateTime.UtcNow, Metadata = upload.Metadata };
             if (uploadId is not null)
                 _completed[uploadId] = (upload.Initiator!, partNumbers.ToArray(), written, DateTime.UtcNow);
+            // What was written is scanned for malware once the answer has gone.
+            if (Serving() is { } writer)
+                _ = Task.Run(() => ScanAsync(new FollowUp(id, upload.Physical, writer)));
             return written;
         }
         catch
@@ -272,6 +275,32 @@ public sealed partial class RennonoObjectStore : IObjectStore
             }
             foreach (var old in _completed.Where(c => DateTime.UtcNow - c.Value.At >= CompletedKept).Select(c => c.Key).ToArray())
                 _completed.TryRemove(old, out _);
+        }
+    }
+
+    /// <summary>
+    /// Has a document just written scanned for malware: Rennono gives a ticket for its content, and
+    /// the scanner for its tenant (this machine's chosen one, else the configured one) is asked to
+    /// scan it. Nothing is scanned where no scanner is set up; a failure is only logged.
+    /// </summary>
+    private async Task ScanAsync(FollowUp written)
+    {
+        try
+        {
+            _sendingAs.Value = written.As;
+            using var ticketed = await _http!.PostAsync($"api/s3/v1/documents/{written.Document}/scan-ticket", null);
+            if (!ticketed.IsSuccessStatusCode)
+                throw await RefusedAsync(ticketed, "Rennono gave no ticket to scan with");
+            var ticket = await ticketed.Content.ReadFromJsonAsync<ScanTicket>(Json.Options);
+            if (ScannerSetting.For(ticket?.Tenant, ScannerSetting.Load(_tokensFolder), _scanners) is not { } scanner)
+                return;
+            using var asked = await Scanners.PostAsJsonAsync(scanner.TrimEnd('/') + "/api/scan",
+                new { token = ticket!.Token, document = written.Document, physical = written.Physical }, Json.Options);
+            asked.EnsureSuccessStatusCode();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Rennono: {Document} was written and could not be handed to the malware scanner.", written.Document);
         }
     }
 

@@ -226,6 +226,12 @@ internal sealed record DocumentBody
 internal sealed record DevTicket(string? Account, string? Name = null, string? Hub = null, Guid? Folder = null,
     bool? AllowUpload = null, bool? AllowDelete = null, int? CollectSeconds = null, string? FolderPath = null);
 
+/// <summary>What the scanner is asked to scan: the document, its content, and the ticket Rennono gave for it.</summary>
+internal sealed record ScanAsked(string? Token, Guid Document, Guid Physical);
+
+/// <summary>One scan the scanner was asked for, and whether its ticket was one Rennono gave for that document.</summary>
+internal sealed record Scan(Guid Document, Guid Physical, bool Ticketed);
+
 /// <summary>The body of POST /dev/guest-links.</summary>
 internal sealed record DevGuestLink(Guid Folder);
 

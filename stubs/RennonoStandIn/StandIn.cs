@@ -74,6 +74,12 @@ public static class StandIn
         });
         MapApi(app.MapGroup("/api/s3/v1"), world);
         MapDev(app.MapGroup("/dev"), world);
+        // The stand-in scanner: it records what it is asked to scan, and whether Rennono gave the ticket for it.
+        app.MapPost("/scanner/api/scan", (ScanAsked asked) =>
+        {
+            world.Scanned(asked);
+            return Results.Accepted();
+        });
         return app;
     }
 
@@ -166,6 +172,12 @@ public static class StandIn
         api.MapGet("chunks", (HttpContext c, Guid id, int num) =>
             Results.Bytes(world.Chunk(Caller(c), id, num), "application/octet-stream"));
 
+        api.MapPost("documents/{id:guid}/scan-ticket", (HttpContext c, Guid id) =>
+        {
+            var (token, tenant) = world.ScanTicket(Caller(c), id);
+            return new { token, tenant };
+        });
+
         api.MapGet("guest-link", (HttpContext c, Guid? document, Guid? folder) =>
             world.GuestLink(Caller(c), document, folder) is { } key
                 ? Results.Ok(new { keyX = key.PublicKeyX, keyY = key.PublicKeyY })
@@ -190,6 +202,8 @@ public static class StandIn
             world.CloseHub(name);
             return Results.NoContent();
         });
+        dev.MapGet("scans", () => world.Scans());
+        dev.MapGet("carried", (string hub, string path) => world.Carried(hub, path));
         dev.MapPost("guest-links", (DevGuestLink asked) =>
         {
             var key = world.AddGuestLink(asked.Folder);

@@ -25,6 +25,10 @@ internal sealed class World
     private const string ClaimLabel = "rennono/gateway/token-claim/v1";
 
     private readonly object _gate = new();
+
+    private readonly Dictionary<string, Guid> _scanTickets = new(StringComparer.Ordinal);
+
+    private readonly List<Scan> _scans = [];
     private readonly TimeSpan _credentialLife;
     private readonly Dictionary<string, Account> _accounts = new(StringComparer.Ordinal);
     private readonly Dictionary<Guid, Hub> _hubs = [];
@@ -110,6 +114,45 @@ internal sealed class World
     {
         lock (_gate)
             (_hubs.Values.FirstOrDefault(h => h.Name == name) ?? throw NotFound($"There is no hub '{name}'.")).Closed = true;
+    }
+
+    /// <summary>A ticket a scanner fetches a document's content with, and the tenant of its hub.</summary>
+    public (string Token, Guid? Tenant) ScanTicket(Token t, Guid id)
+    {
+        lock (_gate)
+        {
+            var doc = Document(t, id);
+            var token = NewCredential();
+            _scanTickets[token] = doc.Id;
+            return (token, _hubs[doc.HubId].TenantId);
+        }
+    }
+
+    public void Scanned(ScanAsked asked)
+    {
+        lock (_gate)
+            _scans.Add(new Scan(asked.Document, asked.Physical,
+                asked.Token is not null && _scanTickets.GetValueOrDefault(asked.Token) == asked.Document));
+    }
+
+    public List<Scan> Scans()
+    {
+        lock (_gate) return [.. _scans];
+    }
+
+    /// <summary>What the content of the document at a path in a hub was sealed with: its validation and keywords.</summary>
+    public object Carried(string hub, string path)
+    {
+        lock (_gate)
+        {
+            var hubId = _hubs.Values.FirstOrDefault(h => h.Name == hub)?.Id ?? throw NotFound($"There is no hub '{hub}'.");
+            Doc? doc = null;
+            foreach (var segment in path.Split('/'))
+                doc = _docs.Values.FirstOrDefault(d => d.Live && d.HubId == hubId && d.ParentId == doc?.Id && d.PlainName == segment)
+                    ?? throw NotFound($"There is nothing at '{path}'.");
+            var physical = doc!.PhysicalId is { } id ? _physicals.GetValueOrDefault(id) : null;
+            return new { physical?.Validation, physical?.Keywords };
+        }
     }
 
     public RennonoCrypto AddGuestLink(Guid folder)

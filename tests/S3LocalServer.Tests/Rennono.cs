@@ -57,30 +57,32 @@ public sealed class Rennono : IAsyncLifetime
 
     public Task DevAsync(string path) => _http.PostAsync(Url + "dev/" + path, null);
 
+    public Task<T?> DevAsync<T>(string path) => _http.GetFromJsonAsync<T>(Url + "dev/" + path);
+
     /// <summary>Spends a ticket into a gateway's folder, as <c>S3LocalServer add-token</c> does.</summary>
     public async Task<AddedToken> AddTokenAsync(string folder, string ticket) =>
         await GatewayHost.AddTokenAsync(GatewayHost.CreateBuilder(Arguments(folder)), new RennonoProduct(), ticket);
 
     /// <summary>A gateway serving the folder's tokens on a port of its own.</summary>
-    public async Task<Gateway> GatewayAsync(string folder, bool console = false)
+    public async Task<Gateway> GatewayAsync(string folder, bool console = false, params string[] settings)
     {
-        var app = GatewayHost.Build(GatewayHost.CreateBuilder([.. Arguments(folder), "--urls", "http://127.0.0.1:0"]), new RennonoProduct())!;
+        var app = GatewayHost.Build(GatewayHost.CreateBuilder([.. Arguments(folder), .. settings, "--urls", "http://127.0.0.1:0"]), new RennonoProduct())!;
         // As under --console: tokens added beside the running gateway are taken in.
         if (console)
             new RennonoProduct().Watch(app.Services);
         await app.StartAsync();
         _gateways.Add(app);
-        return new Gateway(app, Address(app));
+        return new Gateway(app, Address(app), folder);
     }
 
     /// <summary>A new gateway folder with a token of <paramref name="account"/>'s, and the gateway serving it.</summary>
     public async Task<(Gateway Gateway, AmazonS3Client Client)> ServeAsync(string account, string? hub = null, string? folderPath = null,
-        bool allowUpload = true, bool allowDelete = true, string? name = null)
+        bool allowUpload = true, bool allowDelete = true, string? name = null, params string[] settings)
     {
         var folder = Directory.CreateTempSubdirectory("s3gateway").FullName;
         var added = await AddTokenAsync(folder, await TicketAsync(account, hub, folderPath, allowUpload, allowDelete, name));
         Assert.True(added.Token is not null, added.Refusal);
-        var gateway = await GatewayAsync(folder);
+        var gateway = await GatewayAsync(folder, false, settings);
         return (gateway, gateway.Client(added.Token!));
     }
 
@@ -89,7 +91,7 @@ public sealed class Rennono : IAsyncLifetime
     private sealed record Minted(string Ticket);
 }
 
-public sealed record Gateway(WebApplication App, string Url)
+public sealed record Gateway(WebApplication App, string Url, string Folder)
 {
     public AmazonS3Client Client(GatewayToken token) =>
         new(new BasicAWSCredentials(token.AccessKeyId, token.SecretAccessKey),

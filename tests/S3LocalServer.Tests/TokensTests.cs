@@ -175,7 +175,7 @@ public sealed class TokensTests(Rennono rennono)
         using var service = Process.Start(start)!;
         try
         {
-            var client = new Gateway(null!, $"http://127.0.0.1:{port}").Client(token);
+            var client = new Gateway(null!, $"http://127.0.0.1:{port}", program).Client(token);
             for (var tries = 0; ; tries++)
             {
                 try
