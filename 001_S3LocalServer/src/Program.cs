@@ -86,7 +86,11 @@ public class Program
         // Only under `--service`, and only on Windows: on a console no
         // service control manager will start it.
         if (service && OperatingSystem.IsWindows())
+        {
             builder.Host.UseWindowsService(o => o.ServiceName = product.Descriptor.ServiceName);
+            // The service writes to Windows' Event Viewer under its own name, where ServiceOutcome sends people to look.
+            builder.Services.Configure<Microsoft.Extensions.Logging.EventLog.EventLogSettings>(s => s.SourceName = product.Descriptor.ServiceName);
+        }
 
         if (adding is not null)
         {

@@ -23,6 +23,9 @@ public static class BuildInfo
     private static string? Metadata(string key)
         => Self.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(a => a.Key == key)?.Value;
 
+    /// The mark shown big in the header, when this build has one
+    public static string? Mark => WindowGateway.Mark;
+
     /// The window title: the product name, the version, and the test-build tag when this is one.
     public static string Title { get; }
 

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using S3LocalServer.Store.Rennono;
 
 namespace BrinoLix;
 

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using S3LocalServer;
 using S3LocalServer.Infrastructure;
 
-namespace BrinoLix;
+namespace S3LocalServer.Store.Rennono;
 
 /// <summary>
 /// Lets the window speak to the one gateway running inside it, whether it

@@ -69,21 +69,23 @@ public sealed record ProductDescriptor(
 public sealed record AddedToken(
     int ExitCode, string? Refusal, GatewayToken? Token, string? Account, string? RennonoUrl, string? Note);
 
-/// <summary>What was found of the gateway's Windows service.</summary>
+/// <summary>What was found of the gateway's Windows service, seen from one account (<see cref="WindowsService.Status"/>).</summary>
 public enum ServiceState
 {
-    /// <summary>No service is set up.</summary>
+    /// <summary>No service is set up, or this is not Windows.</summary>
     None,
-    /// <summary>The service runs and serves this account's tokens.</summary>
+    /// <summary>This account's service is running, and runs this copy's S3LocalServer.exe.</summary>
     Serving,
-    /// <summary>The service is this account's and is starting or stopping.</summary>
+    /// <summary>This account's service is between states: starting, stopping or paused.</summary>
     Expedite,
-    /// <summary>The service is this account's and runs from another copy of the gateway.</summary>
+    /// <summary>This account's service is running, and runs another copy's S3LocalServer.exe than this one.</summary>
     ReadingOther,
-    /// <summary>The service is set up and stopped.</summary>
+    /// <summary>This account's service is set up and stopped; not one of <see cref="ServiceStatus.Ours"/>.</summary>
     Stopped,
-    /// <summary>This computer cannot have the service set up.</summary>
+    /// <summary>Windows has marked the service for deletion and not finished removing it (something, such as
+    /// Windows' Services window, holds it open), so none can be set up until it has
+    /// (<see cref="ServiceOutcome.MarkedForDeletion"/>).</summary>
     CannotInstall,
-    /// <summary>The service serves another account.</summary>
+    /// <summary>The service signs in as another account, whatever it is doing.</summary>
     Other
 }
