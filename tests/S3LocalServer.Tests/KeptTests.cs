@@ -16,15 +16,6 @@ public sealed class KeptTests(Rennono rennono)
 {
     private readonly string _run = Guid.NewGuid().ToString("N")[..8];
 
-    private static async Task<string> TextAsync(AmazonS3Client client, string bucket, string key)
-    {
-        using var got = await client.GetObjectAsync(bucket, key);
-        return await new StreamReader(got.ResponseStream).ReadToEndAsync();
-    }
-
-    private static Task PutAsync(AmazonS3Client client, string bucket, string key, string text) =>
-        client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = text });
-
     private static async Task<Dictionary<string, long>> ListedAsync(AmazonS3Client client, string bucket, string prefix) =>
         (await client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket, Prefix = prefix })).S3Objects?
             .ToDictionary(o => o.Key[prefix.Length..], o => o.Size ?? 0) ?? [];
@@ -44,8 +35,8 @@ public sealed class KeptTests(Rennono rennono)
     {
         var (_, alice) = await rennono.ServeAsync("alice");
         var key = $"fusion/{_run}/plan.txt";
-        await PutAsync(alice, "gamma", key, "under the tenant key");
-        Assert.Equal("under the tenant key", await TextAsync(alice, "gamma", key));
+        await Rennono.PutAsync(alice, "gamma", key, "under the tenant key");
+        Assert.Equal("under the tenant key", await Rennono.TextAsync(alice, "gamma", key));
         Assert.Equal([key], (await alice.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "gamma", Prefix = $"fusion/{_run}/" })).S3Objects.Select(o => o.Key));
 
         var (_, bob) = await rennono.ServeAsync("bob");
@@ -57,23 +48,23 @@ public sealed class KeptTests(Rennono rennono)
     {
         var (_, writer) = await rennono.ServeAsync("alice");
         var root = $"others/{_run}/";
-        await PutAsync(writer, "beta", root + "a.txt", "one");
-        await PutAsync(writer, "beta", root + "level/b.txt", "bee");
+        await Rennono.PutAsync(writer, "beta", root + "a.txt", "one");
+        await Rennono.PutAsync(writer, "beta", root + "level/b.txt", "bee");
 
         var (_, reader) = await rennono.ServeAsync("alice", hub: "beta", settings: "--S3Gateway:Rennono:RefreshSeconds=1");
         Assert.Equal(new Dictionary<string, long> { ["a.txt"] = 3, ["level/b.txt"] = 3 }, await ListedAsync(reader, "beta", root));
         await reader.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "beta", Prefix = root + "level/", Delimiter = "/" });
 
-        await PutAsync(writer, "beta", root + "a.txt", "three");
-        await PutAsync(writer, "beta", root + "c.txt", "sea");
+        await Rennono.PutAsync(writer, "beta", root + "a.txt", "three");
+        await Rennono.PutAsync(writer, "beta", root + "c.txt", "sea");
         await writer.DeleteObjectAsync("beta", root + "level/b.txt");
-        await PutAsync(writer, "beta", root + "level/d.txt", "dee");
+        await Rennono.PutAsync(writer, "beta", root + "level/d.txt", "dee");
 
         var now = new Dictionary<string, long> { ["a.txt"] = 5, ["c.txt"] = 3, ["level/d.txt"] = 3 };
         await EventuallyAsync(async () => now.SequenceEqual(await ListedAsync(reader, "beta", root)));
         await EventuallyAsync(async () => (await reader.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "beta", Prefix = root + "level/", Delimiter = "/" }))
             .S3Objects?.Select(o => o.Key).SequenceEqual([root + "level/d.txt"]) == true);
-        Assert.Equal("three", await TextAsync(reader, "beta", root + "a.txt"));
+        Assert.Equal("three", await Rennono.TextAsync(reader, "beta", root + "a.txt"));
     }
 
     [Fact]

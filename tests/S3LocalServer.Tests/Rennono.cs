@@ -1,6 +1,8 @@
+using System.Net;
 using System.Net.Http.Json;
 using Amazon.Runtime;
 using Amazon.S3;
+using Amazon.S3.Model;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -84,6 +86,24 @@ public sealed class Rennono : IAsyncLifetime
         Assert.True(added.Token is not null, added.Refusal);
         var gateway = await GatewayAsync(folder, false, settings);
         return (gateway, gateway.Client(added.Token!));
+    }
+
+    public static async Task<string> TextAsync(AmazonS3Client client, string bucket, string key, string? range = null)
+    {
+        var request = new GetObjectRequest { BucketName = bucket, Key = key };
+        if (range is not null) request.ByteRange = new ByteRange(range);
+        using var got = await client.GetObjectAsync(request);
+        return await new StreamReader(got.ResponseStream).ReadToEndAsync();
+    }
+
+    public static Task<PutObjectResponse> PutAsync(AmazonS3Client client, string bucket, string key, string text) =>
+        client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = text });
+
+    public static async Task<string> RefusedAsync(Func<Task> call, HttpStatusCode status)
+    {
+        var refused = await Assert.ThrowsAnyAsync<AmazonS3Exception>(call);
+        Assert.Equal(status, refused.StatusCode);
+        return refused.ErrorCode;
     }
 
     private string[] Arguments(string folder) => ["--contentRoot", folder, "--S3Gateway:Rennono:Url=" + Url];

@@ -14,24 +14,6 @@ public sealed class S3JobsTests(Rennono rennono)
 {
     private readonly string _run = Guid.NewGuid().ToString("N")[..8];
 
-    private static async Task<string> TextAsync(AmazonS3Client client, string bucket, string key, string? range = null)
-    {
-        var request = new GetObjectRequest { BucketName = bucket, Key = key };
-        if (range is not null) request.ByteRange = new ByteRange(range);
-        using var got = await client.GetObjectAsync(request);
-        return await new StreamReader(got.ResponseStream).ReadToEndAsync();
-    }
-
-    private static Task<PutObjectResponse> PutAsync(AmazonS3Client client, string bucket, string key, string text) =>
-        client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = text });
-
-    private static async Task<string> RefusedAsync(Func<Task> call, HttpStatusCode status)
-    {
-        var refused = await Assert.ThrowsAnyAsync<AmazonS3Exception>(call);
-        Assert.Equal(status, refused.StatusCode);
-        return refused.ErrorCode;
-    }
-
     [Fact]
     public async Task Buckets_are_listed_made_and_deleted_and_a_full_one_is_kept()
     {
@@ -43,15 +25,15 @@ public sealed class S3JobsTests(Rennono rennono)
         var made = "made-" + _run;
         await s3.PutBucketAsync(made);
         Assert.Equal(HttpStatusCode.OK, (await s3.GetBucketLocationAsync(made)).HttpStatusCode);
-        Assert.Equal("BucketAlreadyOwnedByYou", await RefusedAsync(() => s3.PutBucketAsync(made), HttpStatusCode.Conflict));
+        Assert.Equal("BucketAlreadyOwnedByYou", await Rennono.RefusedAsync(() => s3.PutBucketAsync(made), HttpStatusCode.Conflict));
 
-        await PutAsync(s3, made, "dir/kept.txt", "kept");
-        Assert.Equal("BucketNotEmpty", await RefusedAsync(() => s3.DeleteBucketAsync(made), HttpStatusCode.Conflict));
+        await Rennono.PutAsync(s3, made, "dir/kept.txt", "kept");
+        Assert.Equal("BucketNotEmpty", await Rennono.RefusedAsync(() => s3.DeleteBucketAsync(made), HttpStatusCode.Conflict));
         await s3.DeleteObjectAsync(made, "dir/kept.txt");
         await s3.DeleteObjectAsync(made, "dir/");
         await s3.DeleteBucketAsync(made);
         Assert.DoesNotContain(made, (await s3.ListBucketsAsync()).Buckets.Select(b => b.BucketName));
-        Assert.Equal("NoSuchBucket", await RefusedAsync(() => s3.ListObjectsV2Async(new ListObjectsV2Request { BucketName = made }), HttpStatusCode.NotFound));
+        Assert.Equal("NoSuchBucket", await Rennono.RefusedAsync(() => s3.ListObjectsV2Async(new ListObjectsV2Request { BucketName = made }), HttpStatusCode.NotFound));
     }
 
     [Fact]
@@ -64,18 +46,18 @@ public sealed class S3JobsTests(Rennono rennono)
         var written = await s3.PutObjectAsync(put);
         Assert.Equal($"\"{Convert.ToHexStringLower(MD5.HashData("hello world"u8))}\"", written.ETag);
 
-        Assert.Equal("hello world", await TextAsync(s3, "alpha", key));
-        Assert.Equal("world", await TextAsync(s3, "alpha", key, "bytes=6-10"));
+        Assert.Equal("hello world", await Rennono.TextAsync(s3, "alpha", key));
+        Assert.Equal("world", await Rennono.TextAsync(s3, "alpha", key, "bytes=6-10"));
         var head = await s3.GetObjectMetadataAsync("alpha", key);
         Assert.Equal((11L, "text/plain", "blue", written.ETag), (head.ContentLength, head.Headers.ContentType, head.Metadata["color"], head.ETag));
 
         var bad = new PutObjectRequest { BucketName = "alpha", Key = key + ".bad", ContentBody = "hello", MD5Digest = Convert.ToBase64String(MD5.HashData("other"u8)) };
-        Assert.Equal("BadDigest", await RefusedAsync(() => s3.PutObjectAsync(bad), HttpStatusCode.BadRequest));
-        Assert.Equal("NoSuchKey", await RefusedAsync(() => TextAsync(s3, "alpha", key + ".bad"), HttpStatusCode.NotFound));
+        Assert.Equal("BadDigest", await Rennono.RefusedAsync(() => s3.PutObjectAsync(bad), HttpStatusCode.BadRequest));
+        Assert.Equal("NoSuchKey", await Rennono.RefusedAsync(() => Rennono.TextAsync(s3, "alpha", key + ".bad"), HttpStatusCode.NotFound));
 
         await s3.DeleteObjectAsync("alpha", key);
-        Assert.Equal("NoSuchKey", await RefusedAsync(() => TextAsync(s3, "alpha", key), HttpStatusCode.NotFound));
-        Assert.Equal("NoSuchBucket", await RefusedAsync(() => TextAsync(s3, "no-such-hub", key), HttpStatusCode.NotFound));
+        Assert.Equal("NoSuchKey", await Rennono.RefusedAsync(() => Rennono.TextAsync(s3, "alpha", key), HttpStatusCode.NotFound));
+        Assert.Equal("NoSuchBucket", await Rennono.RefusedAsync(() => Rennono.TextAsync(s3, "no-such-hub", key), HttpStatusCode.NotFound));
     }
 
     [Fact]
@@ -84,7 +66,7 @@ public sealed class S3JobsTests(Rennono rennono)
         var (_, s3) = await rennono.ServeAsync("alice");
         var root = $"listing/{_run}/";
         foreach (var key in new[] { "a.txt", "b/1.txt", "b/2.txt", "c.txt" })
-            await PutAsync(s3, "alpha", root + key, key);
+            await Rennono.PutAsync(s3, "alpha", root + key, key);
 
         var level = await s3.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "alpha", Prefix = root, Delimiter = "/" });
         Assert.Equal([root + "a.txt", root + "c.txt"], level.S3Objects.Select(o => o.Key));
@@ -109,7 +91,7 @@ public sealed class S3JobsTests(Rennono rennono)
     {
         var (_, s3) = await rennono.ServeAsync("alice");
         var marker = $"markers/{_run}/dir/";
-        await PutAsync(s3, "alpha", marker, "");
+        await Rennono.PutAsync(s3, "alpha", marker, "");
         Assert.Equal(0, (await s3.GetObjectMetadataAsync("alpha", marker)).ContentLength);
         var listed = await s3.ListObjectsV2Async(new ListObjectsV2Request { BucketName = "alpha", Prefix = $"markers/{_run}/", Delimiter = "/" });
         Assert.Equal([marker], listed.CommonPrefixes);
@@ -134,8 +116,8 @@ public sealed class S3JobsTests(Rennono rennono)
         replace.Metadata.Add("color", "red");
         await s3.CopyObjectAsync(replace);
         Assert.Equal("red", (await s3.GetObjectMetadataAsync("beta", source)).Metadata["color"]);
-        Assert.Equal("copied bytes", await TextAsync(s3, "beta", source));
-        Assert.Equal("copied bytes", await TextAsync(s3, "alpha", source + ".same"));
+        Assert.Equal("copied bytes", await Rennono.TextAsync(s3, "beta", source));
+        Assert.Equal("copied bytes", await Rennono.TextAsync(s3, "alpha", source + ".same"));
     }
 
     [Fact]
@@ -143,8 +125,8 @@ public sealed class S3JobsTests(Rennono rennono)
     {
         var (_, s3) = await rennono.ServeAsync("alice");
         var keys = new[] { "one", "two", "never-written" }.Select(k => $"many/{_run}/{k}").ToArray();
-        await PutAsync(s3, "alpha", keys[0], "1");
-        await PutAsync(s3, "alpha", keys[1], "2");
+        await Rennono.PutAsync(s3, "alpha", keys[0], "1");
+        await Rennono.PutAsync(s3, "alpha", keys[1], "2");
 
         var deleted = await s3.DeleteObjectsAsync(new DeleteObjectsRequest { BucketName = "alpha", Objects = keys.Select(k => new KeyVersion { Key = k }).ToList() });
         Assert.Equal(keys.Order(), deleted.DeletedObjects.Select(d => d.Key).Order());
@@ -179,7 +161,7 @@ public sealed class S3JobsTests(Rennono rennono)
 
         var aborted = await s3.InitiateMultipartUploadAsync("alpha", key + ".aborted");
         await s3.AbortMultipartUploadAsync("alpha", key + ".aborted", aborted.UploadId);
-        Assert.Equal("NoSuchUpload", await RefusedAsync(() => s3.ListPartsAsync("alpha", key + ".aborted", aborted.UploadId), HttpStatusCode.NotFound));
+        Assert.Equal("NoSuchUpload", await Rennono.RefusedAsync(() => s3.ListPartsAsync("alpha", key + ".aborted", aborted.UploadId), HttpStatusCode.NotFound));
     }
 
     [Fact]
@@ -188,12 +170,12 @@ public sealed class S3JobsTests(Rennono rennono)
         var (_, s3) = await rennono.ServeAsync("alice");
         var key = $"conditions/{_run}/x.txt";
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "first", IfNoneMatch = "*" });
-        Assert.Equal("PreconditionFailed", await RefusedAsync(() => s3.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "again", IfNoneMatch = "*" }), HttpStatusCode.PreconditionFailed));
+        Assert.Equal("PreconditionFailed", await Rennono.RefusedAsync(() => s3.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "again", IfNoneMatch = "*" }), HttpStatusCode.PreconditionFailed));
 
         var tag = (await s3.GetObjectMetadataAsync("alpha", key)).ETag;
-        Assert.Equal("PreconditionFailed", await RefusedAsync(() => s3.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "stale", IfMatch = "\"0123456789abcdef0123456789abcdef\"" }), HttpStatusCode.PreconditionFailed));
+        Assert.Equal("PreconditionFailed", await Rennono.RefusedAsync(() => s3.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "stale", IfMatch = "\"0123456789abcdef0123456789abcdef\"" }), HttpStatusCode.PreconditionFailed));
         await s3.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "second", IfMatch = tag });
-        Assert.Equal("second", await TextAsync(s3, "alpha", key));
+        Assert.Equal("second", await Rennono.TextAsync(s3, "alpha", key));
     }
 
     [Fact]
@@ -201,11 +183,11 @@ public sealed class S3JobsTests(Rennono rennono)
     {
         var (_, s3) = await rennono.ServeAsync("alice");
         var key = $"subresources/{_run}/x.txt";
-        await PutAsync(s3, "alpha", key, "x");
+        await Rennono.PutAsync(s3, "alpha", key, "x");
         Assert.NotNull((await s3.GetACLAsync("alpha")).AccessControlList.Owner);
         Assert.Equal(HttpStatusCode.OK, (await s3.GetBucketVersioningAsync("alpha")).HttpStatusCode);
         Assert.Equal(HttpStatusCode.OK, (await s3.GetObjectTaggingAsync(new GetObjectTaggingRequest { BucketName = "alpha", Key = key })).HttpStatusCode);
-        Assert.Equal("NoSuchTagSet", await RefusedAsync(() => s3.GetBucketTaggingAsync(new GetBucketTaggingRequest { BucketName = "alpha" }), HttpStatusCode.NotFound));
+        Assert.Equal("NoSuchTagSet", await Rennono.RefusedAsync(() => s3.GetBucketTaggingAsync(new GetBucketTaggingRequest { BucketName = "alpha" }), HttpStatusCode.NotFound));
     }
 
     [Fact]
@@ -214,8 +196,8 @@ public sealed class S3JobsTests(Rennono rennono)
         var (_, alice) = await rennono.ServeAsync("alice");
         var (_, carol) = await rennono.ServeAsync("carol");
         var key = $"shared/{_run}/note.txt";
-        await PutAsync(alice, "alpha", key, "for the hub");
-        Assert.Equal("for the hub", await TextAsync(carol, "alpha", key));
+        await Rennono.PutAsync(alice, "alpha", key, "for the hub");
+        Assert.Equal("for the hub", await Rennono.TextAsync(carol, "alpha", key));
     }
 
     [Fact]

@@ -20,13 +20,6 @@ public sealed class TokensTests(Rennono rennono)
     private static Task<AddedToken> AddAsync(string[] arguments, string copied) =>
         GatewayHost.AddTokenAsync(GatewayHost.CreateBuilder(arguments), new RennonoProduct(), copied);
 
-    private static async Task<string> Refused(Func<Task> call)
-    {
-        var refused = await Assert.ThrowsAnyAsync<AmazonS3Exception>(call);
-        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
-        return refused.ErrorCode;
-    }
-
     [Fact]
     public async Task Add_token_prints_the_token_and_its_keys()
     {
@@ -86,10 +79,10 @@ public sealed class TokensTests(Rennono rennono)
 
         var (_, readOnly) = await rennono.ServeAsync("alice", allowUpload: false);
         Assert.Equal("inside", await new StreamReader((await readOnly.GetObjectAsync("alpha", key)).ResponseStream).ReadToEndAsync());
-        Assert.Equal("AccessDenied", await Refused(() => readOnly.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "no" })));
+        Assert.Equal("AccessDenied", await Rennono.RefusedAsync(() => readOnly.PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = key, ContentBody = "no" }), HttpStatusCode.Forbidden));
 
         var (_, noDelete) = await rennono.ServeAsync("alice", allowDelete: false);
-        Assert.Equal("AccessDenied", await Refused(() => noDelete.DeleteObjectAsync("alpha", key)));
+        Assert.Equal("AccessDenied", await Rennono.RefusedAsync(() => noDelete.DeleteObjectAsync("alpha", key), HttpStatusCode.Forbidden));
 
         var (_, oneHub) = await rennono.ServeAsync("alice", hub: "beta");
         Assert.Equal(["beta"], (await oneHub.ListBucketsAsync()).Buckets.Select(b => b.BucketName));
@@ -147,8 +140,8 @@ public sealed class TokensTests(Rennono rennono)
         await gateway.Client(token).ListBucketsAsync();
 
         await rennono.DevAsync($"tokens/revoked-{_run}/revoke");
-        Assert.Equal("AccessDenied", await Refused(() => gateway.Client(token).PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = $"revoked/{_run}", ContentBody = "x" })));
-        Assert.Equal("AccessDenied", await Refused(() => gateway.Client(token).ListBucketsAsync()));
+        Assert.Equal("AccessDenied", await Rennono.RefusedAsync(() => gateway.Client(token).PutObjectAsync(new PutObjectRequest { BucketName = "alpha", Key = $"revoked/{_run}", ContentBody = "x" }), HttpStatusCode.Forbidden));
+        Assert.Equal("AccessDenied", await Rennono.RefusedAsync(() => gateway.Client(token).ListBucketsAsync(), HttpStatusCode.Forbidden));
         Assert.False(File.Exists(Path.Combine(folder, GatewayTokens.FileName)));
     }
 
