@@ -158,7 +158,8 @@ public sealed partial class RennonoObjectStore : IObjectStore
     /// <summary>The keys of the guest link a document or its folder is published under, or null.</summary>
     private async Task<GuestLinkKeys?> GuestLinkAsync(HttpClient http, Guid? document, Guid? folder)
     {
-        using var response = await http.GetAsync($"api/s3/v1/guest-link?document={document}&folder={folder}");
+        using var response = await http.GetAsync("api/s3/v1/guest-link?" + string.Join('&',
+            new[] { ("document", document), ("folder", folder) }.Where(p => p.Item2 is not null).Select(p => $"{p.Item1}={p.Item2}")));
         if (response.StatusCode != HttpStatusCode.OK)
             return null;
         return await response.Content.ReadFromJsonAsync<GuestLinkKeys>(Json.Options) is { KeyX: not null, KeyY: not null } keys ? keys : null;

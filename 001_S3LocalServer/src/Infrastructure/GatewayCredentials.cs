@@ -63,7 +63,7 @@ public sealed class GatewayCredentials(string accessKeyId, string secretAccessKe
         var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
         if (!OperatingSystem.IsWindows())
             options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        using (var writer = new StreamWriter(fresh, System.Text.Encoding.UTF8, options))
+        using (var writer = new StreamWriter(fresh, new System.Text.UTF8Encoding(false), options))
             writer.Write(text);
         if (OperatingSystem.IsWindows())
             OwnerOnly(new FileInfo(fresh));
