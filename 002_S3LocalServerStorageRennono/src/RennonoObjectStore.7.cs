@@ -27,8 +27,9 @@ public sealed partial class RennonoObjectStore : IObjectStore
         if (_revoked || _tokens.All(t => t.Dropped))
             throw new StoreAccessDeniedException("This gateway's token was revoked. Add a new one.");
         // A renewal that could not be written down before is written down at a later request.
-        foreach (var renewed in _unwritten.Values)
-            WriteDown(renewed);
+        if (!_unwritten.IsEmpty)
+            foreach (var renewed in _unwritten.Values)
+                WriteDown(renewed);
         if (_http is { } connected)
             return connected;
 

@@ -27,7 +27,6 @@ public sealed class AwsChunkedStream : Stream
 
     private readonly Stream _inner;
     private readonly long? _decodedLength;
-    private readonly bool _leaveOpen;
 
     /// <summary>
     /// Framing read ahead of where it is used: the unread bytes are
@@ -52,13 +51,11 @@ public sealed class AwsChunkedStream : Stream
     /// <c>x-amz-decoded-content-length</c> when the client sent one: a body
     /// whose chunks add up to another length throws at its end.
     /// </param>
-    /// <param name="leaveOpen">Whether disposing this stream leaves <paramref name="inner"/> open.</param>
-    public AwsChunkedStream(Stream inner, long? decodedLength = null, bool leaveOpen = false)
+    public AwsChunkedStream(Stream inner, long? decodedLength = null)
     {
         ArgumentNullException.ThrowIfNull(inner);
         _inner = inner;
         _decodedLength = decodedLength;
-        _leaveOpen = leaveOpen;
     }
 
     public override bool CanRead => !_disposed;
@@ -253,7 +250,7 @@ public sealed class AwsChunkedStream : Stream
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing && !_disposed && !_leaveOpen)
+        if (disposing && !_disposed)
             _inner.Dispose();
         _disposed = true;
         base.Dispose(disposing);
@@ -261,7 +258,7 @@ public sealed class AwsChunkedStream : Stream
 
     public override async ValueTask DisposeAsync()
     {
-        if (!_disposed && !_leaveOpen)
+        if (!_disposed)
             await _inner.DisposeAsync().ConfigureAwait(false);
         _disposed = true;
         await base.DisposeAsync().ConfigureAwait(false);
