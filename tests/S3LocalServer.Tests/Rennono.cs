@@ -31,14 +31,14 @@ public sealed class Rennono : IAsyncLifetime
         Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Directory.CreateTempSubdirectory("s3gateway-cache").FullName);
     }
 
-    public async Task InitializeAsync()
+    public async ValueTask InitializeAsync()
     {
         _standIn = RennonoStandIn.StandIn.Build(["--urls", "http://127.0.0.1:0"]);
         await _standIn.StartAsync();
         Url = Address(_standIn) + "/";
     }
 
-    public async Task DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         foreach (var gateway in _gateways)
             await gateway.DisposeAsync();

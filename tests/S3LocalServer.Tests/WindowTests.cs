@@ -31,9 +31,9 @@ public sealed class WindowTests(Rennono rennono) : IAsyncLifetime
     private TokensWindow _window = null!;
     private bool _quit;
 
-    public Task InitializeAsync() => Task.CompletedTask;
+    public ValueTask InitializeAsync() => ValueTask.CompletedTask;
 
-    public async Task DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         _window.KeepInTray = false;
         _window.Close();
