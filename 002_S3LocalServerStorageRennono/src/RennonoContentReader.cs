@@ -365,9 +365,10 @@ public sealed class RennonoContentReader
 
             if (_remaining <= 0 || _plain is null || _at >= _plain.Length)
             {
-                // This is called only when every requested byte has been handed out.
+                // This is called only when every requested byte has been handed out, and with the
+                // same hash on a read past the end.
                 if (_remaining <= 0 && _digest is not null)
-                    _whenWhollyRead!(_digest.GetHashAndReset());
+                    _whenWhollyRead!(_digest.GetCurrentHash());
 
                 return 0;
             }

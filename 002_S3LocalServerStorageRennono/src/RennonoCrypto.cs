@@ -58,8 +58,6 @@ public sealed class RennonoCrypto
     public void Unlock(string privateKeyData, string privateKeySecurity, string password,
         string publicKeyX, string publicKeyY)
     {
-        PublicKeyX = publicKeyX;
-        PublicKeyY = publicKeyY;
         var model = ParseSecurity(privateKeySecurity);
         var plain = DecryptString(
             Derive(Encoding.UTF8.GetBytes(password), FromBase64(model.Salt!), 4096),
@@ -69,6 +67,10 @@ public sealed class RennonoCrypto
         // This drops the two-character prefix. A plaintext shorter than two characters throws
         // here.
         _privateKey = new BigInteger(plain[2..], radix: 16);
+        PublicKeyX = publicKeyX;
+        PublicKeyY = publicKeyY;
+        // The cached secrets were computed with the earlier private key.
+        _secrets.Clear();
     }
 
     /// <summary>Forget the key and the shared secrets derived with it.</summary>
@@ -95,6 +97,8 @@ public sealed class RennonoCrypto
         // This is set last: if parsing the hex throws, the earlier key and public key stay as they
         // were.
         _privateKey = key;
+        // The cached secrets were computed with the earlier private key.
+        _secrets.Clear();
     }
 
     /// <summary>

@@ -63,12 +63,12 @@ public static partial class RennonoKeywords
         WordPattern().Matches(text.ToLowerInvariant()).Select(m => m.Value);
 
     /// <summary>
-    /// UTF-16 BOM → UTF-16; interleaved null bytes → UTF-16 (cheap null-byte probe); otherwise UTF-8.
+    /// UTF-16 BOM → UTF-16 (big-endian for FE FF); interleaved null bytes → UTF-16 (cheap null-byte probe); otherwise UTF-8.
     /// </summary>
     private static string Decode(byte[] bytes)
     {
         // Invalid UTF-8 bytes are replaced rather than throwing.
-        return (LooksLikeUtf16(bytes) ? Encoding.Unicode : new UTF8Encoding(false, false)).GetString(bytes);
+        return (bytes is [0xFE, 0xFF, ..] ? Encoding.BigEndianUnicode : LooksLikeUtf16(bytes) ? Encoding.Unicode : new UTF8Encoding(false, false)).GetString(bytes);
     }
 
     private static bool LooksLikeUtf16(byte[] bytes)

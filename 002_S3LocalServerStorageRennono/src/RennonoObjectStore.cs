@@ -136,7 +136,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
         var kept = current?.Tokens.Where(t => t.ScopeKey == _scope && held.All(h => h.AccessKeyId != t.AccessKeyId)).ToArray() ?? [];
         // Once revoked, nothing is taken in again, since the keys and index are already gone.
         if (kept.Length == 0 || _revoked) return;
-        if (!string.Equals(current!.UserId, _kept!.UserId, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(current!.UserId, _kept?.UserId, StringComparison.OrdinalIgnoreCase))
         {
             _logger.LogWarning("Rennono: the tokens file now names another account; its tokens are not taken in while this one's are held.");
             return;

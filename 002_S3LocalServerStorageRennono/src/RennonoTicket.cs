@@ -43,7 +43,7 @@ internal static class RennonoTicket
             // A hub with no folder gives the hub followed by a bare slash.
             return hub is null ? string.Empty : $"{hub}/{folder}";
         }
-        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException or UriFormatException)
         {
             return null;
         }

@@ -182,11 +182,12 @@ internal sealed class RennonoUpload
     public async Task PourAsync(Stream content)
     {
         // This does not record the part or check whether the upload is closed. It only advances
-        // _next by one.
+        // _next by one, and starts the count of the next part's poured bytes again.
         await _gate.WaitAsync();
         try
         {
             await ConsumeAsync(content);
+            _poured = 0;
             _next++;
         }
         finally { _gate.Release(); }
