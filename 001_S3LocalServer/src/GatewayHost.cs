@@ -153,6 +153,9 @@ public static class GatewayHost
                     RennonoUrl = url
                 };
 
+                if (!kept.AddedAt(url))
+                    return new(1, $"The tokens this gateway holds were added at {kept.RennonoUrl}, and this token is for {url} ({account}). A gateway serves one Rennono. " + spent, null, null, null, null);
+
                 // User ids are compared ignoring case.
                 if (!string.Equals(kept.UserId, userId, StringComparison.OrdinalIgnoreCase))
                     return new(1, "That token belongs to a different account. A gateway serves one. " + spent, null, null, null, null);
