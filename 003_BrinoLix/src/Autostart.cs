@@ -87,14 +87,14 @@ public static class Autostart
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
 
         // Only a copy that has windows behind it may be the one that runs at sign-in.
-        // From dotnet this would open a terminal instead, so it is left out rather than
-        // asked for - and enabling again from a real copy puts it back.
+        // From dotnet this would open a terminal instead, so it is not written, and an entry
+        // a real copy wrote stays as it is.
         var exe = Environment.ProcessPath;
 
         // With false, DeleteValue does not throw when there is no value to remove.
         if (on && exe != null && !Path.GetFileNameWithoutExtension(exe).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
             key.SetValue(Value, "\"" + exe + "\"");
-        else
+        else if (!on)
             key.DeleteValue(Value, false);
     }
 }

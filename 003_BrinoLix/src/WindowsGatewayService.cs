@@ -75,13 +75,17 @@ public sealed class WindowsGatewayService : IGatewayService
     {
         // The name is taken before elevation, because the elevated process may run under a
         // different administrator account.
-        var who = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        var who = identity.Name;
 
         return RunAsAdministratorAsync($"install-service --user \"{who}\" --port {port}", who);
     }
 
     public Task<string?> RemoveAsync()
-        => RunAsAdministratorAsync("remove-service", System.Security.Principal.WindowsIdentity.GetCurrent().Name);
+    {
+        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        return RunAsAdministratorAsync("remove-service", identity.Name);
+    }
 
     /// Runs the service program with administrator rights and turns its exit code into a message for the user
     private static async Task<string?> RunAsAdministratorAsync(string arguments, string user)
