@@ -16,11 +16,11 @@ namespace S3LocalServer.Controllers;
 // Bucket-level operations, on the store's path-style host.
 [ApiController]
 [Produces("application/xml")]
-public class BuketsController : S3BaseController
+public class BucketsController : S3BaseController
 {
     private readonly IObjectStore _store;
 
-    public BuketsController(IObjectStore store) { _store = store; }
+    public BucketsController(IObjectStore store) { _store = store; }
 
     [HttpGet("/")]
     public async Task<IActionResult> ListBuckets()
@@ -60,7 +60,7 @@ public class BuketsController : S3BaseController
         }
 
         // Bucket subresources answered with empty stubs, clients ask for them often.
-        if (Request.Query.ContainsKey("acl")) { return Ok(new S3LocalServer.Responses.AccessControlPolicyResult(CurrentAccount)); }
+        if (Request.Query.ContainsKey("acl")) { return Ok(new AccessControlPolicyResult(CurrentAccount)); }
         if (Request.Query.ContainsKey("location")) { return Ok(new LocationConstraintResult()); }
         if (Request.Query.ContainsKey("versioning")) { return Ok(new VersioningConfigurationResult()); }
         if (Request.Query.ContainsKey("versions")) { return Ok(new ListVersionsResult()); }
