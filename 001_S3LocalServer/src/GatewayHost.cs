@@ -130,12 +130,12 @@ public static class GatewayHost
                 return new(1, $"The tokens this gateway holds were added at {kept.RennonoUrl}, and this token is for {url} ({account}). A gateway serves one Rennono, so nothing was sent and the token is not used up.", null, null, null, null);
 
             if (!GatewayTokens.CanSeal())
-                return new(1, "The tokens file is sealed with your Windows account, and Windows will not seal or open it in this session: one started without your password (ssh with a key, a service, a task without one) cannot. Run the gateway in your desktop session.", null, null, null, null);
+                return new(1, GatewayTokens.SealRefused, null, null, null, null);
 
             // The ticket is only spent once nothing here would turn its token away.
             var reach = kept?.Tokens.Count > 0 ? await product.ReachAsync(url, copied) : null;
             if (reach is not null && kept!.Tokens.Any(t => GatewayToken.Overlap(t.ScopeKey, reach)))
-                return new(1, "This token's reach overlaps a token already on this gateway: a token for every hub cannot sit beside a token for one hub or one folder, nor a token for one hub beside a token for a folder in it. Remove the other token from this computer first, or use this one on another computer or Windows account. The token is not used up: add the same string there.", null, null, null, null);
+                return new(1, GatewayToken.OverlapRefused + " The token is not used up: add the same string there.", null, null, null, null);
 
             // From here on the ticket is used up, so every refusal and error below carries the
             // spent message.
@@ -161,7 +161,7 @@ public static class GatewayHost
                     return new(1, "That token belongs to a different account. A gateway serves one. " + spent, null, null, null, null);
 
                 if (kept.Tokens.Any(t => GatewayToken.Overlap(t.ScopeKey, token.ScopeKey)))
-                    return new(1, "This token's reach overlaps a token already on this gateway: a token for every hub cannot sit beside a token for one hub or one folder, nor a token for one hub beside a token for a folder in it. Remove the other token from this computer first, or use this one on another computer or Windows account. " + spent, null, null, null, null);
+                    return new(1, GatewayToken.OverlapRefused + " " + spent, null, null, null, null);
 
                 string? note = null;
                 if (kept.Tokens.Any(t => string.Equals(t.Name, token.Name, StringComparison.OrdinalIgnoreCase)))

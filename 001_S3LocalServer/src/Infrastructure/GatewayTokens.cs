@@ -165,11 +165,7 @@ public sealed class GatewayTokens
             logger.LogError(
                 exception,
                 "Rennono: {Path} could not be opened; this gateway has no "
-                + "tokens. The tokens file is sealed with your Windows "
-                + "account, and Windows will not seal or open it in this "
-                + "session: one started without your password (ssh with "
-                + "a key, a service, a task without one) cannot. Run the "
-                + "gateway in your desktop session.",
+                + "tokens. " + SealRefused,
                 path
             );
             unreadable = true;
