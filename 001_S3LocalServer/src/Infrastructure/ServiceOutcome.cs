@@ -50,6 +50,10 @@ public static class ServiceOutcome
     public const int Cancelled = 1223;
 
     /// <summary>The sentence a code is reported with, named after the account and the service.</summary>
+    /// <remarks>
+    /// Done has no sentence and yields null. Any code not listed gets the generic sentence with its
+    /// number.
+    /// </remarks>
     public static string Said(int code, string user, ProductDescriptor product) =>
         code switch
         {
@@ -110,10 +114,5 @@ public static class ServiceOutcome
             Cancelled =>
                 "Cancelled: the service was not set up, and this window serves your tokens as before.",
             _ => $"The service setup ended with code {code}, and nothing is known to have changed.",
-        }
-    /// <summary>
-    /// Done has no sentence and yields null. Any code not listed gets the generic sentence with its
-    /// number.
-    /// </summary>
-    ;
+        };
 }
