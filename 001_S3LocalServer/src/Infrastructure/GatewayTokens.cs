@@ -200,9 +200,9 @@ public sealed class GatewayTokens
         using var _ = Lock(folder);
         // Reread from disk rather than trusting this record, so tokens written by other processes
         // since this record was loaded survive the rewrite.
-        var on = Load(folder, logger, out var unreadable);
-        if (on is null || !string.Equals(
-            on.UserId, UserId, StringComparison.OrdinalIgnoreCase
+        var onDisk = Load(folder, logger, out var unreadable);
+        if (onDisk is null || !string.Equals(
+            onDisk.UserId, UserId, StringComparison.OrdinalIgnoreCase
         ))
         {
             // The file is not this user's, or could not be read: it is left
@@ -218,8 +218,8 @@ public sealed class GatewayTokens
             // Only this record's list changes here. A token matches on access key id and, unless
             // removedHere, on the same credential too, so a copy renewed elsewhere with a new
             // credential stays.
-            Tokens.RemoveAll(on => on.AccessKeyId == token.AccessKeyId
-                && (removedHere || on.Credential == token.Credential)
+            Tokens.RemoveAll(t => t.AccessKeyId == token.AccessKeyId
+                && (removedHere || t.Credential == token.Credential)
             );
             if (Tokens.Count > 0)
             {
@@ -231,22 +231,22 @@ public sealed class GatewayTokens
             return true;
         }
         // `removedHere`: the token goes whatever credential it now carries.
-        on.Tokens.RemoveAll(on => on.AccessKeyId == token.AccessKeyId
-            && (removedHere || on.Credential == token.Credential)
+        onDisk.Tokens.RemoveAll(t => t.AccessKeyId == token.AccessKeyId
+            && (removedHere || t.Credential == token.Credential)
         );
         // This record takes the file's list, including tokens other processes added.
-        Tokens = on.Tokens;
-        if (on.Tokens.Count > 0)
+        Tokens = onDisk.Tokens;
+        if (onDisk.Tokens.Count > 0)
         {
-            on.Save(folder);
+            onDisk.Save(folder);
             return false;
         }
 
         UserId = PrivateKey = string.Empty;
         // The emptied record is written before the delete, so a file left behind by a failed
         // delete holds no user, key or tokens.
-        on.UserId = on.PrivateKey = string.Empty;
-        on.Save(folder);
+        onDisk.UserId = onDisk.PrivateKey = string.Empty;
+        onDisk.Save(folder);
 
         var path = Path.Combine(folder, FileName);
         try
@@ -270,7 +270,7 @@ public sealed class GatewayTokens
     /// a different credential, or <c>null</c> when there is no file or no
     /// such token.
     /// </summary>
-    public static GatewayToken Renewed(GatewayToken token, string folder, ILogger logger)
+    public static GatewayToken? Renewed(GatewayToken token, string folder, ILogger logger)
     {
         using (Lock(folder))
         {
