@@ -392,10 +392,10 @@ namespace S3LocalServer.Controllers
             // every copy-source header. For example, an ordinary PUT carrying
             // x-amz-copy-source-if-match is answered NotImplemented naming that header, while a
             // copied part may carry it.
-            string? heading = Conditions.Where((_, index) => index < 2 ? parting : !copying)
+            string? header = Conditions.Where((_, index) => index < 2 ? parting : !copying)
                 .FirstOrDefault(Request.Headers.ContainsKey);
-            if (heading != null)
-                return new ErrorNotImplementedResult(heading, Request.Path);
+            if (header != null)
+                return new ErrorNotImplementedResult(header, Request.Path);
             (WriteCondition condition, IActionResult? refused) = WriteConditionOf();
             if (refused != null)
                 return refused;
@@ -434,8 +434,8 @@ namespace S3LocalServer.Controllers
                 // answered BadDigest instead.
                 if (digest.Length != 16)
                     return new ErrorBadDigestResult(Request.Path);
-                //// Wrapping rather than buffering: the body is checked as it
-                //// is published, which keeps a PUT the size it was.
+                // Wrapping rather than buffering: the body is checked as it
+                // is published, which keeps a PUT the size it was.
                 content = new ContentMd5Stream(content, digest);
             }
             ObjectInfo? written = await _store.WriteAsync(bucketName, key, content,
@@ -556,11 +556,11 @@ namespace S3LocalServer.Controllers
             // The null appended for an object delete is skipped by the filter. When aborting an
             // upload, If-Match is refused as well, while an object delete passes it on as a
             // condition.
-            string? heading = DeleteConditions
+            string? header = DeleteConditions
                 .Append(string.IsNullOrEmpty(uploadId) ? null : "If-Match")
-                .FirstOrDefault(heading => heading != null && Request.Headers.ContainsKey(heading));
-            if (heading != null)
-                return new ErrorNotImplementedResult(heading, Request.Path);
+                .FirstOrDefault(name => name != null && Request.Headers.ContainsKey(name));
+            if (header != null)
+                return new ErrorNotImplementedResult(header, Request.Path);
             (WriteCondition condition, IActionResult? refused) = WriteConditionOf();
             if (refused != null)
                 return refused;
