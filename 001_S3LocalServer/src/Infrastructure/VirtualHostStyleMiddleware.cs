@@ -5,8 +5,8 @@ namespace S3LocalServer.Infrastructure;
 
 /// <summary>
 /// Reads requests in virtual-host style: when the Host is
-/// <c>{account}.{domain}</c> for the configured <c>S3Gateway:Domain</c>,
-/// the account is moved from the host to the front of the path, so that
+/// <c>{bucket}.{domain}</c> for the configured <c>S3Gateway:Domain</c>,
+/// the bucket is moved from the host to the front of the path, so that
 /// what follows sees the request as if it had arrived in path style.
 ///
 /// A gateway with no configured domain, and a request aimed at the
@@ -38,11 +38,11 @@ public sealed class VirtualHostStyleMiddleware(
                 _suffix, StringComparison.OrdinalIgnoreCase)
             )
             {
-                // Example: domain "example.test" and host "Acme.Example.Test" give account "Acme",
+                // Example: domain "example.test" and host "Acme.Example.Test" give bucket "Acme",
                 // in the case it was sent. "a.b.example.test" gives "a.b". The path "/x.jpg"
                 // becomes "/Acme/x.jpg".
-                var account = host[..^_suffix.Length];
-                context.Request.Path = "/" + account + context.Request.Path;
+                var bucket = host[..^_suffix.Length];
+                context.Request.Path = "/" + bucket + context.Request.Path;
             }
         }
 
