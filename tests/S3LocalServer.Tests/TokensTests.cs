@@ -150,7 +150,7 @@ public sealed class TokensTests(Rennono rennono)
     {
         // The program as it ships: its own folder, the store beside it, the tokens file in it.
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var shipped = Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "001_S3LocalServer", "bin", bin.Parent.Name, bin.Name);
+        var shipped = Path.Combine(bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName, "S3LocalServer", "bin", bin.Parent.Name, bin.Name);
         var program = Folder();
         foreach (var file in Directory.GetFiles(shipped))
             File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
