@@ -31,9 +31,9 @@ public sealed partial class RennonoObjectStore : IObjectStore
             : null;
         if (sealedContent is not { } content)
             throw new StoreAccessDeniedException("This document's content is sealed for a different keychain.");
-        var contentKey = content.Item1;
+        var contentKey = content.Key;
         // An empty IV is replaced by NoVector.
-        var contentIv = content.Item2.Length == 0 ? RennonoCrypto.NoVector : content.Item2;
+        var contentIv = content.Iv.Length == 0 ? RennonoCrypto.NoVector : content.Iv;
         var noteKey = NoteKey(source);
 
         // "a/b/c.txt" splits into folder "a/b" and name "c.txt". With no slash, slash is -1, so
@@ -89,7 +89,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
                 ["name"] = nameSecurity,
                 ["nameSecurity"] = _crypto.WrapKey(_crypto.PublicKeyX, _crypto.PublicKeyY, nameKey, nameIv),
                 ["contentSecurity"] = _crypto.WrapKey(_crypto.PublicKeyX, _crypto.PublicKeyY, contentKey, contentIv),
-                ["noteSecurity"] = noteKey is { } nk ? _crypto.WrapKey(_crypto.PublicKeyX, _crypto.PublicKeyY, nk.Item1, nk.Item2) : null,
+                ["noteSecurity"] = noteKey is { } nk ? _crypto.WrapKey(_crypto.PublicKeyX, _crypto.PublicKeyY, nk.Key, nk.Iv) : null,
                 ["shareForUsers"] = share.Length == 0 ? null : share,
                 ["publicUser"] = guest is null ? null : new Dictionary<string, object?>
                 {

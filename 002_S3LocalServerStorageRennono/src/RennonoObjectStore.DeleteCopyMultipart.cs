@@ -399,8 +399,8 @@ public sealed partial class RennonoObjectStore : IObjectStore
         // The answer of a finish already made, kept for CompletedKept, for the same initiator and
         // parts; null for anything else, which the caller answers as no such upload.
         ObjectInfo? Finished() =>
-            _completed.TryGetValue(uploadId, out var done) && done.Tag == Serving()?.AccessKeyId &&
-            done.Had.SequenceEqual(partNumbers) && DateTime.UtcNow - done.At < CompletedKept
+            _completed.TryGetValue(uploadId, out var done) && done.Initiator == Serving()?.AccessKeyId &&
+            done.PartNumbers.SequenceEqual(partNumbers) && DateTime.UtcNow - done.At < CompletedKept
                 ? done.Object
                 : null;
     }

@@ -156,7 +156,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
                     ["role"] = r.Role,
                     ["nameSecurity"] = _crypto.WrapKey(r.KeyX, r.KeyY, nameKey, nameIv),
                     ["contentSecurity"] = contentKey is null ? null : _crypto.WrapContentKey(r.KeyX, r.KeyY, contentKey),
-                    ["noteSecurity"] = !noteKey.HasValue ? null : _crypto.WrapKey(r.KeyX, r.KeyY, noteKey.Value.Item1, noteKey.Value.Item2),
+                    ["noteSecurity"] = !noteKey.HasValue ? null : _crypto.WrapKey(r.KeyX, r.KeyY, noteKey.Value.Key, noteKey.Value.Iv),
                 })
                 .ToArray();
 
@@ -191,7 +191,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
                 ["name"] = sealedName,
                 ["nameSecurity"] = _crypto.WrapKey(id, signY, nameKey, nameIv),
                 ["contentSecurity"] = contentKey is null ? null : _crypto.WrapContentKey(id, signY, contentKey),
-                ["noteSecurity"] = !noteKey.HasValue ? null : _crypto.WrapKey(id, signY, noteKey.Value.Item1, noteKey.Value.Item2),
+                ["noteSecurity"] = !noteKey.HasValue ? null : _crypto.WrapKey(id, signY, noteKey.Value.Key, noteKey.Value.Iv),
                 ["lastTouch"] = existing?.LastTouch,
                 ["physicalDocument"] = physical,
                 ["size"] = size,

@@ -64,12 +64,12 @@ public sealed partial class RennonoObjectStore : IObjectStore
                             // Objects that came into view without a change for them being
                             // read, and are still not held, mean the feed missed them.
                             if (_unheld.TryGetValue(domain, out var unheld)
-                                && DateTime.UtcNow - unheld.Item2 >= _refresh * 2)
+                                && DateTime.UtcNow - unheld.At >= _refresh * 2)
                             {
                                 // Removed before the count, so one noted set is judged once; ids
                                 // still missing after this need a fresh sighting by a later walk.
                                 _unheld.TryRemove(domain, out _);
-                                var arrived = unheld.Item1.Count(id => _index.Find(id) is null);
+                                var arrived = unheld.Arrivals.Count(id => _index.Find(id) is null);
                                 if (arrived > 0)
                                 {
                                     _index.Rewind(domain);
@@ -388,7 +388,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
         var unheld = live.Where(id => !known.Contains(id) && _index.Find(id) is null).ToArray();
         if (unheld.Length > 0)
             _unheld.AddOrUpdate(domain, (unheld, DateTime.UtcNow),
-                (_, was) => (was.Item1.Union(unheld).ToArray(), was.Item2));
+                (_, was) => (was.Arrivals.Union(unheld).ToArray(), was.At));
     }
 
     // Whether a hub whose view has grown is due a walk for it; the walk is stamped

@@ -160,7 +160,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
     private async Task<GuestLinkKeys?> GuestLinkAsync(HttpClient http, Guid? document, Guid? folder)
     {
         using var response = await http.GetAsync("api/s3/v1/guest-link?" + string.Join('&',
-            new[] { ("document", document), ("folder", folder) }.Where(p => p.Item2 is not null).Select(p => $"{p.Item1}={p.Item2}")));
+            new[] { (Name: "document", Id: document), (Name: "folder", Id: folder) }.Where(p => p.Id is not null).Select(p => $"{p.Name}={p.Id}")));
         if (response.StatusCode != HttpStatusCode.OK)
             return null;
         return await response.Content.ReadFromJsonAsync<GuestLinkKeys>(Json.Options) is { KeyX: not null, KeyY: not null } keys ? keys : null;
