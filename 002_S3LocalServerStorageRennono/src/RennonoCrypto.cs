@@ -232,13 +232,13 @@ public sealed class RennonoCrypto
         var keyIv = Random(12);
         // The round count must stay equal to the 1000 used in Unwrap, or no wrap made here unwraps
         // again.
-        var key2 = Derive(SecretsWith(publicKeyX, publicKeyY).Current, salt, rounds: 1000);
+        var wrappingKey = Derive(SecretsWith(publicKeyX, publicKeyY).Current, salt, rounds: 1000);
         var model = new SecurityModel
         {
             Iv = Convert.ToBase64String(iv),
             Salt = Convert.ToBase64String(salt),
             KeyIv = Convert.ToBase64String(keyIv),
-            Key = Convert.ToBase64String(Encrypt(key2, key, keyIv)),
+            Key = Convert.ToBase64String(Encrypt(wrappingKey, key, keyIv)),
         };
         // Base64 over the JSON is the form ParseSecurity reverses.
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(model, Json.Options)));

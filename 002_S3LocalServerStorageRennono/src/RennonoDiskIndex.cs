@@ -111,7 +111,7 @@ internal sealed class RennonoDiskIndex
         string? status = null;
         var lines = 0;
         long whole = 0;
-        var wobbled = false;
+        var cutBack = false;
         try
         {
             var text = System.IO.File.ReadAllBytes(file);
@@ -119,7 +119,7 @@ internal sealed class RennonoDiskIndex
             while (at < text.Length)
             {
                 var stop = Array.IndexOf(text, (byte)'\n', at);
-                if (stop < 0) { wobbled = true; break; } // no line feed at the end: writing stopped before it did
+                if (stop < 0) { cutBack = true; break; } // no line feed at the end: writing stopped before it did
                 // Lines are split on the line feed and any trailing carriage return is trimmed,
                 // because WriteLine ends lines with the platform's newline.
                 var line = Encoding.UTF8.GetString(text, at, stop - at).TrimEnd('\r');
@@ -127,11 +127,11 @@ internal sealed class RennonoDiskIndex
 
                 Record? record;
                 try { record = JsonSerializer.Deserialize<Record>(line, Json.Options); }
-                catch (JsonException) { wobbled = true; break; } // these bytes are not cut off but they are not a line of ours either
+                catch (JsonException) { cutBack = true; break; } // these bytes are not cut off but they are not a line of ours either
 
                 // A line with no version is taken as current. Any other version drops the whole
                 // file rather than mixing two formats.
-                if (record is null || record.V is { } v && v != Version) return Throw(domain, "it was written by another version");
+                if (record is null || record.V is { } v && v != Version) return ThrowAway(domain, "it was written by another version");
 
                 // A later row for a buried id lifts it out of buried, so a leave-out can be undone
                 // by a change that comes after it.
@@ -147,14 +147,14 @@ internal sealed class RennonoDiskIndex
         catch (Exception e)
         {
             _logger.LogWarning(e, "Rennono: could not read the kept index for {Domain}.", domain);
-            return Throw(domain, "it could not be read");
+            return ThrowAway(domain, "it could not be read");
         }
-        if (wobbled)
+        if (cutBack)
         {
             _logger.LogInformation("Rennono: the kept index for {Domain} ends mid-line; cutting it back to what is whole.", domain);
             // No other handle may share the file while it is shortened.
             try { using var cut = new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None); cut.SetLength(whole); }
-            catch (Exception e) { _logger.LogWarning(e, "Rennono: could not cut back the kept index for {Domain}.", domain); return Throw(domain, "its tail could not be cut back"); }
+            catch (Exception e) { _logger.LogWarning(e, "Rennono: could not cut back the kept index for {Domain}.", domain); return ThrowAway(domain, "its tail could not be cut back"); }
         }
 
         // a cache from before parents acted hides the children whose parent has gone;
@@ -203,7 +203,7 @@ internal sealed class RennonoDiskIndex
         // Gives up the holding once it is mostly history: over 10,000 lines and over four lines
         // per live row. With 12,000 lines and 2,500 rows it is dropped and false is returned; with
         // 3,000 rows it is kept, since 12,000 is not over 12,000.
-        return !(held.Lines > Floor && held.Lines > Churn * Math.Max(held.Rows, 1)) || Throw(domain, "it had grown to mostly history") is var _ && false;
+        return !(held.Lines > Floor && held.Lines > Churn * Math.Max(held.Rows, 1)) || ThrowAway(domain, "it had grown to mostly history") is var _ && false;
     }
 
     /// <summary>Reports what the last catch-up on removals asked about, so the next one asks on from there.</summary>
@@ -215,7 +215,7 @@ internal sealed class RennonoDiskIndex
     }
 
     /// <summary>Removes a mailbox's index when asked.</summary>
-    public void Discard(Guid domain) => Throw(domain, "asked to");
+    public void Discard(Guid domain) => ThrowAway(domain, "asked to");
 
     /// <summary>Removes the whole folder, when the client goes away for good rather than being downed.</summary>
     public void Forget()
@@ -242,7 +242,7 @@ internal sealed class RennonoDiskIndex
             };
             // The mode applies only when the file is created by this call.
             if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserWrite | UnixFileMode.UserRead;
-            // A single lock covers every domain's writes. Throw deletes under the same lock, so a
+            // A single lock covers every domain's writes. ThrowAway deletes under the same lock, so a
             // delete never interleaves with an append.
             lock (_writing)
             {
@@ -266,7 +266,7 @@ internal sealed class RennonoDiskIndex
             _logger.LogWarning(e, "Rennono: could not keep the index for {Domain}; it will be read afresh.", domain);
             // A failed write may have left part of a batch behind, so the file is dropped rather
             // than half believed on the next load.
-            Throw(domain, "it could not be written");
+            ThrowAway(domain, "it could not be written");
             return false;
         }
     }
@@ -384,7 +384,7 @@ internal sealed class RennonoDiskIndex
         return Path.Combine(cache, "s3gateway");
     }
 
-    private (IReadOnlyList<S3Change>, string?, DateTime?, Guid?, string?) Throw(Guid domain, string why)
+    private (IReadOnlyList<S3Change>, string?, DateTime?, Guid?, string?) ThrowAway(Guid domain, string why)
     {
         try
         {

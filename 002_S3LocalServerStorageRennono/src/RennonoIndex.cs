@@ -75,7 +75,7 @@ public sealed class RennonoIndex
     public void Rewind(Guid domain) => _cursors.TryRemove(domain, out _);
 
     /// <summary>The recorded removal state of a domain — the high-water time, the row id to resume after and the status marker — all null when none was recorded.</summary>
-    public (DateTime? kept, Guid? rowId, string? refused) Removed(Guid domain) => _removed.TryGetValue(domain, out var removed) ? removed : (null, null, null);
+    public (DateTime? since, Guid? after, string? status) Removed(Guid domain) => _removed.TryGetValue(domain, out var removed) ? removed : (null, null, null);
 
     /// <summary>Evicts the domain's cached entries whose id digests appear among the removals, records the removal state when a time or status is given, and returns the evicted ids, subtrees included.</summary>
     public IReadOnlyList<Guid> Removals(Guid domain, IEnumerable<S3Removal> removals, DateTime? since, Guid? after, string? status = null)
@@ -373,7 +373,7 @@ public sealed class RennonoIndex
 
     private readonly ConcurrentDictionary<Guid, string> _cursors = new();
 
-    private readonly ConcurrentDictionary<Guid, (DateTime? kept, Guid? rowId, string? refused)> _removed = new();
+    private readonly ConcurrentDictionary<Guid, (DateTime? since, Guid? after, string? status)> _removed = new();
 
     private readonly ConcurrentDictionary<(Guid domain, Guid? parent), DateTime> _levels = new();
 

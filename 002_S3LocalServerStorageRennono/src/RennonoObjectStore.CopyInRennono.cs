@@ -17,10 +17,10 @@ public sealed partial class RennonoObjectStore : IObjectStore
         await ConnectedAsync();
 
         // Every bucket reports the Unix epoch as its creation date.
-        var account = Bucket(bucket);
-        return account is null
+        var domain = Bucket(bucket);
+        return domain is null
             ? null
-            : new BucketInfo { Name = account.Name, CreationDate = DateTime.UnixEpoch };
+            : new BucketInfo { Name = domain.Name, CreationDate = DateTime.UnixEpoch };
     }
 
     private async Task<ObjectInfo?> CopyInRennonoAsync(System.Net.Http.HttpClient http, S3BucketInfo from, RennonoIndex.Entry source, S3BucketInfo to, string key, ObjectMetadata metadata, WriteCondition condition, bool again = false)

@@ -125,8 +125,8 @@ public sealed partial class RennonoObjectStore : IObjectStore
             }
             condition.CheckDelete(Tags(entry));
 
-            var h = $"api/s3/v1/documents/{entry.Id}?domainAlias={Uri.EscapeDataString(domain.Alias)}";
-            using var response = await http.DeleteAsync(h);
+            var uri = $"api/s3/v1/documents/{entry.Id}?domainAlias={Uri.EscapeDataString(domain.Alias)}";
+            using var response = await http.DeleteAsync(uri);
             if (!response.IsSuccessStatusCode)
             {
                 var body = await response.Content.ReadAsStringAsync();
@@ -175,8 +175,8 @@ public sealed partial class RennonoObjectStore : IObjectStore
             if (!found || folder is not { } id || key.StartsWith('/') ||
                 key.Contains("//", StringComparison.Ordinal)) return false;
 
-            var h = $"api/s3/v1/documents/{id}/folder?domainAlias={Uri.EscapeDataString(domain.Alias)}";
-            using var response = await http.DeleteAsync(h);
+            var uri = $"api/s3/v1/documents/{id}/folder?domainAlias={Uri.EscapeDataString(domain.Alias)}";
+            using var response = await http.DeleteAsync(uri);
             // A missing folder or a conflict answers false. A 404 here does not become access
             // denied, unlike a document delete.
             if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Conflict) return false;
@@ -247,12 +247,12 @@ public sealed partial class RennonoObjectStore : IObjectStore
                         var itself = targetKey.EndsWith('/')
                             ? null
                             : await EntryAsync(connected, asked, targetKey);
-                        var meta = itself is null
+                        var tags = itself is null
                             ? await TagsAsync(connected, asked, targetKey)
                             : Tags(itself);
                         // When neither an entry nor tags are found, the condition is not checked
                         // at all.
-                        if (meta is not null) condition.Check(meta);
+                        if (tags is not null) condition.Check(tags);
                         // Metadata is kept only for an existing document, never for a folder key.
                         if (replacement is not null && itself is not null)
                             KeepMetadata(itself.DomainId, itself.PhysicalDocumentId, itself.Size, replacement.UserMetadata);

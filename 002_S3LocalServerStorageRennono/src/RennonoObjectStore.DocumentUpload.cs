@@ -140,9 +140,9 @@ public sealed partial class RennonoObjectStore : IObjectStore
             // public key does. The holder is left out of shares so it is not wrapped twice.
             var holder = recipients.FirstOrDefault(r => r.IsOwner && !string.IsNullOrEmpty(r.KeyX) && !string.IsNullOrEmpty(r.KeyY));
 
-            string id, signY;
-            if (holder is null) (id, signY) = (_crypto.PublicKeyX, _crypto.PublicKeyY);
-            else (id, signY) = (holder.KeyX, holder.KeyY);
+            string keyX, keyY;
+            if (holder is null) (keyX, keyY) = (_crypto.PublicKeyX, _crypto.PublicKeyY);
+            else (keyX, keyY) = (holder.KeyX, holder.KeyY);
 
             // Read inside the loop because a conflict may have changed the target.
             var existing = replacing is null ? null : Existing();
@@ -189,9 +189,9 @@ public sealed partial class RennonoObjectStore : IObjectStore
                 ["folder"] = folder,
                 ["isFolder"] = isFolder,
                 ["name"] = sealedName,
-                ["nameSecurity"] = _crypto.WrapKey(id, signY, nameKey, nameIv),
-                ["contentSecurity"] = contentKey is null ? null : _crypto.WrapContentKey(id, signY, contentKey),
-                ["noteSecurity"] = !noteKey.HasValue ? null : _crypto.WrapKey(id, signY, noteKey.Value.Key, noteKey.Value.Iv),
+                ["nameSecurity"] = _crypto.WrapKey(keyX, keyY, nameKey, nameIv),
+                ["contentSecurity"] = contentKey is null ? null : _crypto.WrapContentKey(keyX, keyY, contentKey),
+                ["noteSecurity"] = !noteKey.HasValue ? null : _crypto.WrapKey(keyX, keyY, noteKey.Value.Key, noteKey.Value.Iv),
                 ["lastTouch"] = existing?.LastTouch,
                 ["physicalDocument"] = physical,
                 ["size"] = size,

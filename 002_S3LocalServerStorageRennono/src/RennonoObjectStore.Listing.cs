@@ -142,11 +142,11 @@ public sealed partial class RennonoObjectStore : IObjectStore
     // What keeps two handlers from uploading one key at once.
     private SemaphoreSlim KeyLock(Guid domain, string key)
     {
-        var folder = key.Substring(key.LastIndexOf('/') + 1);
+        var name = key.Substring(key.LastIndexOf('/') + 1);
         // Only the part after the last '/' is hashed with the domain, so "a/x.txt" and "b/x.txt"
         // in one hub take the same lock, and a key with no '/' hashes whole. Clearing the sign bit
         // keeps the index non-negative: a hash of -7 becomes 2147483641 before the modulo.
-        return _keys[(HashCode.Combine(domain, folder) & int.MaxValue) % _keys.Length];
+        return _keys[(HashCode.Combine(domain, name) & int.MaxValue) % _keys.Length];
     }
 
     // One level is walked on its own, so a folder is read the first time it is opened.

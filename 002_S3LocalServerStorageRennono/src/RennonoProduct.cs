@@ -43,8 +43,8 @@ public sealed class RennonoProduct : IGatewayProduct
 
     public (string? Cloud, string Url, string Ticket, string? Refusal) Resolve(string copied, string devAddress)
     {
-        var hand = RennonoClouds.Resolve(copied, devAddress);
-        return (hand.Cloud, hand.Url, hand.Ticket, hand.Refusal);
+        var resolved = RennonoClouds.Resolve(copied, devAddress);
+        return (resolved.Cloud, resolved.Url, resolved.Ticket, resolved.Refusal);
     }
 
     public Task<string> ReachAsync(string url, string copied) => RennonoTicket.ReachAsync(url, copied);

@@ -74,8 +74,8 @@ internal sealed class RennonoStoreHolder : IObjectStore
                 foreach (var scope in serving.Where(s => s.Value.Revoked).Select(s => s.Key).ToArray())
                     serving.Remove(scope);
 
-            var names = file?.Tokens.Select(t => t.ScopeKey).Distinct() ?? Enumerable.Empty<string>();
-            foreach (var scope in names.OrderBy(s => s.Length).ThenBy(s => s, StringComparer.Ordinal))
+            var scopes = file?.Tokens.Select(t => t.ScopeKey).Distinct() ?? Enumerable.Empty<string>();
+            foreach (var scope in scopes.OrderBy(s => s.Length).ThenBy(s => s, StringComparer.Ordinal))
             {
                 if (serving.ContainsKey(scope)) continue;
                 if (serving.Any(s => !s.Value.Revoked && GatewayToken.Overlap(s.Key, scope)))
