@@ -58,17 +58,15 @@ internal sealed class RennonoSession : DelegatingHandler
     {
         // A request sent from within a recovery: passed through as it is, without stamping or
         // recovering it again.
-        if (request.Options.TryGetValue(Recovering, out var recovering))
+        if (request.Options.TryGetValue(Recovering, out _))
         {
-            var initial = request;
             var reply = await base.SendAsync(request, cancellationToken);
-            return Usable(initial, reply);
+            return Usable(request, reply);
         }
 
         var (token, credential) = Stamp(request);
-        var sent = request;
         var response = await base.SendAsync(request, cancellationToken);
-        response = Usable(sent, response);
+        response = Usable(request, response);
         if (response.StatusCode == HttpStatusCode.Forbidden &&
             response.Headers.TryGetValues(Refusal, out var hubClosed) &&
             hubClosed.FirstOrDefault() == HubClosed)
@@ -110,9 +108,8 @@ internal sealed class RennonoSession : DelegatingHandler
             retry.Headers.TryAddWithoutValidation(header.Key, header.Value);
 
         Stamp(retry);
-        var sent2 = retry;
         response = await base.SendAsync(retry, cancellationToken);
-        return Usable(sent2, response);
+        return Usable(retry, response);
     }
 
     /// <summary>
