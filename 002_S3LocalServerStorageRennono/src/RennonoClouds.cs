@@ -34,7 +34,7 @@ public static class RennonoClouds
     public static readonly IReadOnlyDictionary<string, string> Addresses = new Dictionary<string, string>(
         StringComparer.Ordinal)
     {
-        ["dev-1"] = "https://dev-core-be.rennono.io/",
+        [Dev] = "https://dev-core-be.rennono.io/",
         ["au-1"] = "https://au-be-lb.rennono.io/",
         ["us-1"] = "https://us-lb.rennono.io/",
         ["ca-1"] = "https://ca-be-lb.rennono.io/",

@@ -218,7 +218,7 @@ public sealed class RennonoCrypto
 
     /// <summary>The same, for a document's content key, with twelve zero bytes as its IV.</summary>
     public string WrapContentKey(string publicKeyX, string publicKeyY, byte[] contentKey) =>
-        WrapKeyInto(publicKeyX, publicKeyY, contentKey, new byte[12]);
+        WrapKeyInto(publicKeyX, publicKeyY, contentKey, NoVector);
 
     /// <summary>
     /// Encrypt the key with AES-CCM under PBKDF2-SHA1 of the current shared secret and a random

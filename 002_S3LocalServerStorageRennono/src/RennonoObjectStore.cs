@@ -157,7 +157,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
     /// The token a request goes out under: the one set for this flow, else the request's own, else the first held one
     /// that may upload, else the first held one.
     /// </summary>
-    private GatewayToken Serving() => _sendingAs.Value ?? _accessor.HttpContext?.Items["Token"] as GatewayToken
+    private GatewayToken Serving() => _sendingAs.Value ?? _accessor.HttpContext?.Items[GatewayToken.RequestItem] as GatewayToken
         ?? _tokens.FirstOrDefault(t => !t.Dropped && t.AllowUpload) ?? _tokens.FirstOrDefault(t => !t.Dropped)!;
 
     private HttpClient Connect()

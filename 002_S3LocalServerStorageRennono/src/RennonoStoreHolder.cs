@@ -35,9 +35,9 @@ internal sealed class RennonoStoreHolder : IObjectStore
     private volatile Dictionary<string, RennonoObjectStore> _stores = new(StringComparer.Ordinal);
 
     public RennonoStoreHolder(IServiceProvider services, IHttpContextAccessor accessor,
-        IWebHostEnvironment environment, Microsoft.Extensions.Configuration.IConfiguration configuration, ILogger<RennonoStoreHolder> logger)
+        IWebHostEnvironment environment, IConfiguration configuration, ILogger<RennonoStoreHolder> logger)
     {
-        _uplink = new(Math.Max(1, configuration.GetValue("S3Gateway:Rennono:ChunksInFlight", 8)));
+        _uplink = new(Math.Max(1, configuration.GetValue("S3Gateway:Rennono:ChunksInFlight", RennonoObjectStore.ChunksInFlightDefault)));
         _services = services;
         _accessor = accessor;
         _tokensFolder = GatewayTokens.Folder(environment.ContentRootPath, RennonoDiskIndex.GatewayCache());
@@ -83,10 +83,7 @@ internal sealed class RennonoStoreHolder : IObjectStore
                     _logger.LogWarning(
                         "Rennono: the tokens file holds {Names}, whose reach overlaps another token's here, so they are not served. {Why}",
                         string.Join(", ", file!.Tokens.Where(t => t.ScopeKey == scope).Select(t => t.Name)),
-                        "This token's reach overlaps a token already on this gateway: a token for every " +
-                        "hub cannot sit beside a token for one hub or one folder, nor a token for one hub " +
-                        "beside a token for a folder in it. Remove the other token from this computer first, or use " +
-                        "this one on another computer or Windows account.");
+                        GatewayToken.OverlapRefused);
                     continue;
                 }
 
@@ -116,7 +113,7 @@ internal sealed class RennonoStoreHolder : IObjectStore
             catch (Exception ex) { _logger.LogWarning(ex, "Rennono: the tokens file changed and could not be taken in; a restart will."); }
         });
 
-        _watcher = new FileSystemWatcher(_tokensFolder, "s3gateway-tokens.json")
+        _watcher = new FileSystemWatcher(_tokensFolder, GatewayTokens.FileName)
         {
             NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
         };
@@ -126,7 +123,7 @@ internal sealed class RennonoStoreHolder : IObjectStore
         _watcher.Deleted += (_, _) => _settle.Change(TimeSpan.FromMilliseconds(500), Timeout.InfiniteTimeSpan);
         _watcher.Renamed += (_, _) => _settle.Change(TimeSpan.FromMilliseconds(500), Timeout.InfiniteTimeSpan);
         _watcher.EnableRaisingEvents = true;
-        _logger.LogInformation("Rennono: watching {Path} for tokens added beside this gateway.", Path.Combine(_tokensFolder, "s3gateway-tokens.json"));
+        _logger.LogInformation("Rennono: watching {Path} for tokens added beside this gateway.", Path.Combine(_tokensFolder, GatewayTokens.FileName));
     }
 
     /// <summary>
@@ -136,7 +133,7 @@ internal sealed class RennonoStoreHolder : IObjectStore
     private RennonoObjectStore Current()
     {
         var stores = _stores;
-        if (_accessor.HttpContext?.Items["Token"] is GatewayToken token)
+        if (_accessor.HttpContext?.Items[GatewayToken.RequestItem] is GatewayToken token)
             return stores.TryGetValue(token.ScopeKey, out var store)
                 ? store
                 : throw new StoreAccessDeniedException("This gateway's token was revoked. Add a new one.");

@@ -31,7 +31,7 @@ internal sealed class RennonoUpload
     /// One chunk's worth. Chunk boundaries run across part boundaries, and only the last chunk can
     /// be short.
     /// </summary>
-    private readonly byte[] _accumulator = new byte[4 * 1024 * 1024];
+    private readonly byte[] _accumulator = new byte[RennonoContentWriter.ChunkSize];
     private readonly Func<int, byte[], Task> _sendChunk;
     private readonly RennonoChunkSender _sender;
 
@@ -435,7 +435,7 @@ internal sealed class RennonoUpload
             if (_text is not null)
             {
                 // Once the copy has been dropped it stays dropped for the rest of the upload.
-                if (_text.Length + read > 20L * 1024 * 1024) _text = null; // larger than anything worth reading as text
+                if (_text.Length + read > RennonoKeywords.TextCap) _text = null; // larger than anything worth reading as text
                 else _text.Write(_accumulator, _filled, read);
             }
             part.AppendData(_accumulator, _filled, read);
