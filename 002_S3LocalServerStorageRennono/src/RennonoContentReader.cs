@@ -72,7 +72,7 @@ public sealed class RennonoContentReader
         // is given.
         var withHubKey = hubKey is not null && string.IsNullOrEmpty(entry.ContentSecurity);
         (byte[] Key, byte[] Iv)? sealed_ = null;
-        RennonoContentReader.Envelope envelope;
+        Envelope envelope;
 
         // Both sizes must be positive: ChunkSize cuts the ciphertext into pieces, and
         // FileChunkSize divides the read offset.
@@ -95,7 +95,7 @@ public sealed class RennonoContentReader
                 ? RennonoCrypto.FileKey(hubKey!, entry.PhysicalDocumentId.Value)
                 : hubKey!;
             // As v3, every chunk's iv comes from its number, so no sealed iv is needed.
-            return new RennonoContentReader(http, entry, RennonoContentReader.Envelope.V3, Regroup(hubFileKey), StartOfChunk(0));
+            return new RennonoContentReader(http, entry, Envelope.V3, Regroup(hubFileKey), StartOfChunk(0));
         }
 
         // A null from the keychain is refused as access denied.

@@ -23,7 +23,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
             : new BucketInfo { Name = domain.Name, CreationDate = DateTime.UnixEpoch };
     }
 
-    private async Task<ObjectInfo?> CopyInRennonoAsync(System.Net.Http.HttpClient http, S3BucketInfo from, RennonoIndex.Entry source, S3BucketInfo to, string key, ObjectMetadata metadata, WriteCondition condition, bool again = false)
+    private async Task<ObjectInfo?> CopyInRennonoAsync(HttpClient http, S3BucketInfo from, RennonoIndex.Entry source, S3BucketInfo to, string key, ObjectMetadata metadata, WriteCondition condition, bool again = false)
     {
         // All three fields are needed to open the content key; otherwise access is denied.
         var sealedContent = !string.IsNullOrEmpty(source.ContentSecurity) && !string.IsNullOrEmpty(source.KeyX) && !string.IsNullOrEmpty(source.KeyY)
@@ -163,7 +163,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
         return Describe(key, created);
     }
 
-    private async Task<ObjectInfo?> MarkerAsync(System.Net.Http.HttpClient http, S3BucketInfo domain, string key)
+    private async Task<ObjectInfo?> MarkerAsync(HttpClient http, S3BucketInfo domain, string key)
     {
         // The key ends with '/', so "docs/x/" looks up folder "docs/x".
         var (found, id) = await FolderAsync(http, domain, key[..^1]);

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
-using S3LocalServer.Storage;
 
 
 namespace S3LocalServer.Storage.Rennono;

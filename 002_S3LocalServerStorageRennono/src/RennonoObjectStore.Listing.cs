@@ -4,7 +4,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using S3LocalServer.Storage;
 using Microsoft.Extensions.Logging;
 
 namespace S3LocalServer.Storage.Rennono;
