@@ -13,7 +13,7 @@ using S3LocalServer.Store.Rennono;
 namespace BrinoLix;
 
 /// <summary>
-/// The gateway's window (SOLUTION-B-011): adds, lists and removes tokens, shows each token's connection details, and
+/// The gateway's window: adds, lists and removes tokens, shows each token's connection details, and
 /// switches starting with Windows and running as a Windows service on and off.
 /// </summary>
 public partial class TokensWindow : Window
@@ -40,7 +40,7 @@ public partial class TokensWindow : Window
       MarkText.IsVisible = !string.IsNullOrEmpty(BuildInfo.Mark);
       TokenStep.Text = $"1. In Rennono, go to {string.Join(", then ", WindowGateway.TokenPage)}, and click New token.";
       Field.Watermark = "Paste a new token from Rennono here";
-      // The band marks a test build (SOLUTION-B-011), in the window and in any screenshot of it.
+      // The band marks a test build, in the window and in any screenshot of it.
       TestBand.IsVisible = BuildInfo.IsTestBuild;
       // When the color does not parse, the header keeps the background set in the markup.
       if (Avalonia.Media.Color.TryParse(BuildInfo.ReleaseColor, out var color))
@@ -57,7 +57,7 @@ public partial class TokensWindow : Window
       SaveScanner.Click += (_, _) => SaveScannerSetting();
       Opened += (_, _) => FitScreen();
       // The height moves when the details card opens and closes, not through Position: that drags the drawn
-      // position away from the requested one (SOLUTION-B-014).
+      // position away from the requested one.
       SizeChanged += (_, _) => KeepOnScreen();
       Scanner.Text = ScannerSetting.Load(_gateway.TokensFolder);
       // With no saved address the box is empty, and the watermark shows the default scanner or a
@@ -69,9 +69,9 @@ public partial class TokensWindow : Window
       No.Click += (_, _) => Answer(false);
       KeyDown += (_, e) =>
       {
-         // Enter follows the highlighted button: on "Stop gateway" it is Cancel, so a stray Enter cannot stop anything
-         // (SOLUTION-B-011); Cancel and Escape are the same choice.
-         if (e.Key != Avalonia.Input.Key.Escape || !QuestionLayer.IsVisible)
+         // Enter follows the highlighted button: on "Stop gateway" it is Cancel, so a stray Enter cannot stop anything;
+         // Cancel and Escape are the same choice.
+         if (e.Key != Key.Escape || !QuestionLayer.IsVisible)
          {
             return;
          }
@@ -128,7 +128,7 @@ public partial class TokensWindow : Window
       (_gateway.ServiceStatus.State, _gateway.Port, _gateway.Serving, _gateway.Problem);
 
    /// <summary>Greys out what cannot be changed while the gateway restarts, so that the port the copies share cannot be
-   /// stopped instead (SOLUTION-B-011, SOLUTION-B-014).</summary>
+   /// stopped instead.</summary>
    private void Busy(bool busy)
    {
       Field.IsEnabled = !busy;
@@ -252,7 +252,7 @@ public partial class TokensWindow : Window
       List.SelectedItem = rows.FirstOrDefault(r => r.Name == selected) ?? rows.FirstOrDefault();
 
       // The gateway's state leads, not the token's: a missing or corrupt token file is the gateway failing to start, and leading
-      // with "No token on this computer yet" over it buried the real problem behind the answer to a different one (SOLUTION-B-011).
+      // with "No token on this computer yet" over it buried the real problem behind the answer to a different one.
       var service = _gateway.ServiceStatus;
       State.Text = _gateway.Problem
          ?? (tokens.Count == 0 ? "No token on this computer yet."
@@ -271,14 +271,14 @@ public partial class TokensWindow : Window
          StartWithWindows.IsChecked = Autostart.IsOn();
          // The switch only shows when there are tokens to serve, orders the mechanism only when it is available and the file
          // is in a place the service may open, and reads as ticked while either copy serves: the window follows the
-         // service as well as starting it, because closing the window then leaves the service answering (SOLUTION-B-014).
+         // service as well as starting it, because closing the window then leaves the service answering.
          RunAsService.IsVisible = (_gateway.Service?.Available ?? false) && (tokens.Count > 0 || service.State != ServiceState.None);
          RunAsService.IsChecked = _gateway.Switching ? _switchingTo : service.Ours;
          // An administrator's service has nobody to be read by, so this window says so instead of offering a mechanism that
-         // cannot reach the account's files (SOLUTION-B-014).
+         // cannot reach the account's files.
          var asAdministrator = !service.Ours && _gateway.Service?.AccountIsAdministrator == true;
          // Ordering it from inside Program Files fails where only an administrator may write, and runs a copy nobody deploys
-         // where anybody may, so the window says which it is and does not order it (SOLUTION-B-014).
+         // where anybody may, so the window says which it is and does not order it.
          var outsideProgramFiles = _gateway.Service?.RunsWhereTheServiceCan == false;
          // Checked only inside Program Files, since outside it the other note applies. With no
          // service mechanism, both of these stay false.
@@ -302,7 +302,7 @@ public partial class TokensWindow : Window
          _showing = false;
       }
 
-      // "Stop gateway" only stops the window; the service goes on without it, so the window then closes instead (SOLUTION-B-014).
+      // "Stop gateway" only stops the window; the service goes on without it, so the window then closes instead.
       Quit.Content = service.Ours ? "Close" : "Stop gateway";
       // Taken last, from the state just drawn, so FollowServiceAsync redraws only when one of
       // these four values changes; the tuples compare element by element.
@@ -396,7 +396,7 @@ public partial class TokensWindow : Window
    private async Task StopAsync()
    {
       // When the Windows service keeps serving, "Close" only empties the system tray: stopping the window there is the
-      // service switching itself off on prompted administrator rights, which nobody asked for (SOLUTION-B-014).
+      // service switching itself off on prompted administrator rights, which nobody asked for.
       var question = _gateway.ServiceStatus.Ours
          ? await AskAsync("Close the gateway window?", "The Windows service keeps serving your S3 apps. Run the gateway again to open this window.", "Close")
          : await AskAsync("Stop the gateway?", "Your S3 apps lose access until you start it again.", "Stop gateway");
@@ -463,7 +463,7 @@ public partial class TokensWindow : Window
    private async Task AddAsync()
    {
       // Button state alone cannot close the window between the Enter event and this invocation: Cancel owns the overlay's
-      // keyboard focus, so re-check the truth actually being changed (SOLUTION-B-014).
+      // keyboard focus, so re-check the truth actually being changed.
       if (_gateway.Switching)
       {
          return;
