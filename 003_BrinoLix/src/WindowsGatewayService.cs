@@ -3,7 +3,6 @@ using S3LocalServer.Store.Rennono;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.Versioning;
-using WindowGateway = S3LocalServer.Store.Rennono.WindowGateway;
 
 namespace BrinoLix;
 
@@ -113,7 +112,7 @@ public sealed class WindowsGatewayService : IGatewayService
 
             return ServiceOutcome.Said(process.ExitCode, user, WindowGateway.Product.Descriptor);
         }
-        catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223)
+        catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == ServiceOutcome.Cancelled)
         {
             // Code 1223 in the filter is Windows' "operation cancelled", raised when the user
             // declines the administrator prompt. Other Win32 errors still propagate.
