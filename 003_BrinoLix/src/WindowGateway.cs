@@ -82,7 +82,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
     /// <summary>The state of the machine-level service, or none when there is no service.</summary>
     public ServiceStatus ServiceStatus => Service?.Status() ?? ServiceStatus.None;
 
-    private string Folder => GatewayTokens.Folder(_contentRoot, WindowGateway.Product.GatewayCache());
+    private string Folder => GatewayTokens.Folder(_contentRoot, Product.GatewayCache());
 
     /// <summary>The folder the gateway holds.</summary>
     public string TokensFolder => Folder;
@@ -134,7 +134,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
             return;
         }
 
-        var port = GatewayPort.Keep(Folder, WindowGateway.Product.Descriptor.FirstPort, out var reason);
+        var port = GatewayPort.Keep(Folder, Product.Descriptor.FirstPort, out var reason);
         if (port is null)
         {
             Problem = reason;
@@ -144,7 +144,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
 
         string[] args = ["--contentRoot", _contentRoot, "--urls", $"http://127.0.0.1:{port}"];
         var builder = GatewayHost.CreateBuilder(args);
-        var app = GatewayHost.Build(builder, WindowGateway.Product);
+        var app = GatewayHost.Build(builder, Product);
         if (app is null)
         {
             // A host answers no without writing a word, which leaves the window
@@ -248,7 +248,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
         // host reads. Surrounding spaces from the paste are dropped.
         var added = await GatewayHost.AddTokenAsync(
             GatewayHost.CreateBuilder(["--contentRoot", _contentRoot]),
-            WindowGateway.Product, copied.Trim());
+            Product, copied.Trim());
 
         // No token means nothing was added, and the gateway is left as it was.
         if (added.Token is null)
@@ -260,7 +260,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
         // the window tries to serve.
         if (_app is not null)
         {
-            WindowGateway.Product.TakeIn(_app.Services);
+            Product.TakeIn(_app.Services);
         }
         else
         {
@@ -277,7 +277,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
     public async Task RemoveAsync(GatewayToken token)
     {
         // Where no running gateway took it out, the file forgets it directly.
-        if (_app is null || !WindowGateway.Product.Remove(_app.Services, token.AccessKeyId))
+        if (_app is null || !Product.Remove(_app.Services, token.AccessKeyId))
         {
             // Reached when no host runs here, or the running host did not take the token out.
             GatewayTokens? held;
@@ -320,7 +320,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
         }
         else if (_app is not null)
         {
-            WindowGateway.Product.TakeIn(_app.Services);
+            Product.TakeIn(_app.Services);
         }
     }
 
@@ -359,7 +359,7 @@ public sealed class WindowGateway(string contentRoot, IGatewayService? service =
             {
                 // One port walk serves both sides: the one the file holds when
                 // it is still free, else the first one that is.
-                var port = GatewayPort.Keep(Folder, WindowGateway.Product.Descriptor.FirstPort, out var reason);
+                var port = GatewayPort.Keep(Folder, Product.Descriptor.FirstPort, out var reason);
                 if (port is null)
                 {
                     // The window's own host is still running at this point, because it is disposed
