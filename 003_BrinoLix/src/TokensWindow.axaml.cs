@@ -117,7 +117,7 @@ public partial class TokensWindow : Window
          return;
       }
       await _gateway.FollowServiceAsync();
-      if ((_gateway.ServiceStatus.State, _gateway.Port, _gateway.Serving, _gateway.Problem) != _drawn)
+      if (Drawn() != _drawn)
       {
          Refresh();
       }
