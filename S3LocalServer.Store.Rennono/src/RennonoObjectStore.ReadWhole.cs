@@ -25,7 +25,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
             var (kept, cursor, since, afterId, status) = _disk.Load(domain.Id);
             if (kept.Count > 0 || cursor != null)
             {
-                byte[] hubKey = await HubKeyAsync(http, domain);
+                byte[]? hubKey = await HubKeyAsync(http, domain);
                 if (_revoked)
                     return;
 
