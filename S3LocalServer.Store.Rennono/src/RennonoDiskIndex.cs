@@ -50,12 +50,14 @@ internal sealed class RennonoDiskIndex
 
     /// <summary>
     /// A digest out of a keep the server answered didn't know: the MD5 of a copy's
-    /// bytes and of its object's metadata, keyed by the copy's own id, so an object
-    /// that shows up under another id (a move does that) still has it. Kept apart
-    /// from the change log; losing these only costs working them out again.
+    /// bytes, keyed by the copy's own id, so an object that shows up under another id
+    /// (a move does that) still has it, and its object's metadata, keyed by that
+    /// object's document as well. Kept apart from the change log; losing these only
+    /// costs working them out again.
     /// </summary>
     private sealed class KeptDigest
     {
+        public Guid? Document { get; set; }
         public Guid Physical { get; set; }
         public long Size { get; set; }
         public string? Md5 { get; set; }
@@ -310,10 +312,10 @@ internal sealed class RennonoDiskIndex
     /// for is passed over rather than believed. A line a crash left half of is
     /// skipped.
     /// </summary>
-    public IReadOnlyList<(Guid Physical, long Size, string? Md5, string? Metadata)> Digests(Guid domain)
+    public IReadOnlyList<(Guid Physical, long Size, string? Md5, string? Metadata, Guid? Document)> Digests(Guid domain)
     {
         var file = DigestFile(domain);
-        var read = new List<(Guid Physical, long Size, string? Md5, string? Metadata)>();
+        var read = new List<(Guid Physical, long Size, string? Md5, string? Metadata, Guid? Document)>();
         if (file is null || !System.IO.File.Exists(file)) return read;
         try
         {
@@ -324,7 +326,7 @@ internal sealed class RennonoDiskIndex
                     // A line that carries neither an MD5 nor a metadata digest gives nothing to
                     // reuse and is skipped.
                     if (JsonSerializer.Deserialize<KeptDigest>(line, Json.Options) is { } d && (d.Md5 ?? d.Metadata) is not null)
-                        read.Add((d.Physical, d.Size, d.Md5, d.Metadata));
+                        read.Add((d.Physical, d.Size, d.Md5, d.Metadata, d.Document));
                 }
                 catch (JsonException) { } // a line a crash left half of says nothing
             }
@@ -337,7 +339,7 @@ internal sealed class RennonoDiskIndex
     /// Remembers a copy's sealed MD5s, so the next run need not work them out again.
     /// One appended line per copy, written at the point it is worked out.
     /// </summary>
-    public void Digest(Guid domain, Guid physical, long size, string? sealedMd5, string? sealedMetadata = null)
+    public void Digest(Guid domain, Guid physical, long size, string? sealedMd5, string? sealedMetadata = null, Guid? document = null)
     {
         var file = DigestFile(domain);
         if (file is null) return;
@@ -352,7 +354,7 @@ internal sealed class RennonoDiskIndex
             {
                 using var stream = new FileStream(file, options);
                 using var writer = new StreamWriter(stream, new UTF8Encoding(false));
-                writer.WriteLine(JsonSerializer.Serialize(new KeptDigest { Physical = physical, Size = size, Md5 = sealedMd5, Metadata = sealedMetadata }, Json.Options));
+                writer.WriteLine(JsonSerializer.Serialize(new KeptDigest { Document = document, Physical = physical, Size = size, Md5 = sealedMd5, Metadata = sealedMetadata }, Json.Options));
             }
         }
         catch (Exception e) { _logger.LogWarning(e, "Rennono: could not keep a digest for {Domain}; it will be worked out again.", domain); }

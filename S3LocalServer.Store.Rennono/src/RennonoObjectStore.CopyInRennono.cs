@@ -159,7 +159,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
         {
             Keep(created.DomainId, created.PhysicalDocumentId, created.Size, digest);
         }
-        KeepMetadata(created.DomainId, created.PhysicalDocumentId, created.Size, metadata.UserMetadata);
+        KeepMetadata(created.DomainId, created.Id, created.PhysicalDocumentId, created.Size, metadata.UserMetadata);
         return Describe(key, created);
     }
 

@@ -255,7 +255,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
                         if (tags is not null) condition.Check(tags);
                         // Metadata is kept only for an existing document, never for a folder key.
                         if (replacement is not null && itself is not null)
-                            KeepMetadata(itself.DomainId, itself.PhysicalDocumentId, itself.Size, replacement.UserMetadata);
+                            KeepMetadata(itself.DomainId, itself.Id, itself.PhysicalDocumentId, itself.Size, replacement.UserMetadata);
                     }
                     finally
                     {
@@ -269,7 +269,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
             // Without a condition the metadata is kept without taking the key lock.
             if (replacement is not null && Bucket(targetBucket) is { } hub &&
                 await EntryAsync(await ConnectedAsync(), hub, targetKey) is { } entry)
-                KeepMetadata(entry.DomainId, entry.PhysicalDocumentId, entry.Size, replacement.UserMetadata);
+                KeepMetadata(entry.DomainId, entry.Id, entry.PhysicalDocumentId, entry.Size, replacement.UserMetadata);
 
             return await HeadAsync(targetBucket, targetKey);
         }

@@ -43,12 +43,12 @@ public sealed partial class RennonoObjectStore : IObjectStore
             await SyncAsync(http);
             // What an earlier run worked out of each hub's objects: their digests and metadata.
             foreach (var bucket in _buckets)
-                foreach (var (physical, size, md5, metadata) in _disk.Digests(bucket.Id))
+                foreach (var (physical, size, md5, metadata, document) in _disk.Digests(bucket.Id))
                 {
                     if (md5 is not null && RennonoCrypto.DecryptPacked(_crypto.KeptKey(), md5) is { } digest)
                         _digests[(physical, size)] = digest;
-                    if (metadata is not null && RennonoCrypto.DecryptPacked(_crypto.KeptKey(), metadata) is { } kept)
-                        _metadata[(physical, size)] = JsonSerializer.Deserialize<Dictionary<string, string>>(kept) ?? [];
+                    if (metadata is not null && document is { } of && RennonoCrypto.DecryptPacked(_crypto.KeptKey(), metadata) is { } kept)
+                        _metadata[(of, physical, size)] = JsonSerializer.Deserialize<Dictionary<string, string>>(kept) ?? [];
                 }
             _http = http;
             _ = Task.Run(() => RefreshLoopAsync(http));
@@ -252,7 +252,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
             }
 
             Keep(domain.Id, upload.Physical, size, md5);
-            KeepMetadata(domain.Id, upload.Physical, size, upload.Metadata.UserMetadata);
+            KeepMetadata(domain.Id, id, upload.Physical, size, upload.Metadata.UserMetadata);
             var written = _index.Find(id) is { } entry
                 ? Describe(upload.Key, entry)
                 : new ObjectInfo { Key = upload.Key, Size = size, ETag = $"\"{md5}\"", LastModified = DateTime.UtcNow, Metadata = upload.Metadata };
@@ -454,18 +454,21 @@ public sealed partial class RennonoObjectStore : IObjectStore
             Metadata = new ObjectMetadata
             {
                 ContentType = entry.MimeType ?? "binary/octet-stream",
-                UserMetadata = _metadata.TryGetValue((physical, entry.Size), out var kept) ? kept : new Dictionary<string, string>(),
+                UserMetadata = _metadata.TryGetValue((entry.Id, physical, entry.Size), out var kept) ? kept : new Dictionary<string, string>(),
             },
         };
     }
 
-    /// <summary>Keeps an object's user metadata, in memory and sealed on disk.</summary>
-    private void KeepMetadata(Guid domain, Guid? physical, long size, IReadOnlyDictionary<string, string> userMetadata)
+    /// <summary>
+    /// Keeps an object's user metadata, in memory and sealed on disk, under its own document and
+    /// its physical document and size: a copy stands over its source's physical document.
+    /// </summary>
+    private void KeepMetadata(Guid domain, Guid document, Guid? physical, long size, IReadOnlyDictionary<string, string> userMetadata)
     {
         if (physical is not Guid id)
             return;
-        _metadata[(id, size)] = userMetadata;
-        _disk.Digest(domain, id, size, null, RennonoCrypto.EncryptPacked(_crypto.KeptKey(), JsonSerializer.Serialize(userMetadata)));
+        _metadata[(document, id, size)] = userMetadata;
+        _disk.Digest(domain, id, size, null, RennonoCrypto.EncryptPacked(_crypto.KeptKey(), JsonSerializer.Serialize(userMetadata)), document);
     }
 
     /// <summary>Every ETag an entry is known by: the one it is described with, and its physical tag.</summary>

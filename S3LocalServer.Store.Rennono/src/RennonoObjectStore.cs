@@ -39,7 +39,7 @@ public sealed partial class RennonoObjectStore : IObjectStore
     private readonly StrongBox<long> _heldBytes;
     private readonly ConcurrentDictionary<string, (DateTime Fetched, KeychainInfo[] Keys)> _centralAccounts = new();
     private readonly ConcurrentDictionary<(Guid Physical, long Size), string> _digests = new();
-    private readonly ConcurrentDictionary<(Guid Physical, long Size), IReadOnlyDictionary<string, string>> _metadata = new();
+    private readonly ConcurrentDictionary<(Guid Document, Guid Physical, long Size), IReadOnlyDictionary<string, string>> _metadata = new();
     private readonly ConcurrentDictionary<string, GatewayToken> _unwritten = new();
     private readonly ConcurrentDictionary<string, RennonoUpload> _uploads = new();
     private readonly ConcurrentDictionary<Guid, byte> _whole = new();

@@ -116,6 +116,7 @@ public sealed class S3JobsTests(Rennono rennono)
         replace.Metadata.Add("color", "red");
         await s3.CopyObjectAsync(replace);
         Assert.Equal("red", (await s3.GetObjectMetadataAsync("beta", source)).Metadata["color"]);
+        Assert.Equal("blue", (await s3.GetObjectMetadataAsync("alpha", source)).Metadata["color"]);
         Assert.Equal("copied bytes", await Rennono.TextAsync(s3, "beta", source));
         Assert.Equal("copied bytes", await Rennono.TextAsync(s3, "alpha", source + ".same"));
     }
